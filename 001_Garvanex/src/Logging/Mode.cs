@@ -1,0 +1,11 @@
+namespace Garvanex.Logging
+{
+    /// <summary>
+    /// Parsed by name from the config file's Mode attribute.
+    /// </summary>
+    public enum Mode
+    {
+        ExceptionOnly,
+        Verbose
+    }
+}

@@ -1,0 +1,71 @@
+using System;
+using Microsoft.Xrm.Sdk.Metadata;
+using Garvanex.Crm.Configuration;
+using Garvanex.Logging;
+using Garvanex.Logging.Entries;
+using Garvanex.Crm.WebMetadataService;
+using System.Web.Services.Protocols;
+
+namespace Garvanex.Crm
+{
+    public class Common
+    {
+        #region -- Tracing -------------------------------------------------------------------------
+        /// <summary>
+        /// Logs the exception.
+        /// </summary>
+        /// <param name="ex">The ex.</param>
+        public static void LogException(Exception ex)
+        {
+            // Exceptions are always written, whatever the logging mode.
+            AppSettings cr = AppSettings.GetInstance();
+            Entry entry = new Entry(cr.Context, ex);
+            cr.Log.Write(entry);
+        }
+
+        /// <summary>
+        /// Logs the trace.
+        /// </summary>
+        /// <param name="format">The format.</param>
+        /// <param name="args">The args.</param>
+        public static void LogTrace(string format, params object[] args)
+        {
+            // The message is formatted here, so a literal brace in format must be doubled.
+            LogTrace(string.Format(format, args));
+        }
+
+        /// <summary>
+        /// Logs the trace.
+        /// </summary>
+        /// <param name="message">The message.</param>
+        public static void LogTrace(string message)
+        {
+            // Calls LogEntry directly, so LogEntry's stack frame 1 is this overload, not the
+            // original caller.
+            LogEntry(message, Entry.EntryType.Trace);
+        }
+
+        /// <summary>
+        /// Logs an entry named after the calling method.
+        /// </summary>
+        /// <param name="message">The message.</param>
+        /// <param name="entryType">The entry type.</param>
+        /// <param name="ex">The exception, if any.</param>
+        public static void LogEntry(string message, Entry.EntryType entryType, Exception ex = null)
+        {
+            // Frame 1 is the immediate caller. Inlining or calls routed through the LogTrace
+            // overloads change which method gets named.
+            System.Reflection.MethodBase method = new System.Diagnostics.StackFrame(1).GetMethod();
+            string method_name = string.Format("{0}.{1}", method.DeclaringType.Name, method.Name);
+            AppSettings cr = AppSettings.GetInstance();
+            Entry entry = new Entry(cr.Context, method_name, message);
+            if (ex != null) entry.Ex = ex;
+            entry.Type = entryType;
+            // Trace entries are dropped unless the logging mode is Debug. Exceptions are always
+            // written.
+            if (cr.LoggingMode == Mode.Debug || entryType == Entry.EntryType.Exception)
+                cr.Log.Write(entry);
+        }
+        #endregion
+    }
+}
