@@ -145,7 +145,7 @@ namespace Garvanex.Logging.Entries
                 result = "Error! - " + entry.Ex.Message.Replace(Environment.NewLine, " ") + ": " + entry.Context.Application.Name + 
                     "(" + entry.Context.Application.MachineId +"/" + entry.Context.Id + ")";
             else
-                result = "Trace - " + entry.Ex.Message.Replace(Environment.NewLine, " ") + ": " + entry.Context.Application.Name + 
+                result = "Trace - " + entry.Msg.Replace(Environment.NewLine, " ") + ": " + entry.Context.Application.Name + 
                     "(" + entry.Context.Application.MachineId + "/" + entry.Context.Id + ")";
             return result.TruncateText(100, " ", "...");
         }
@@ -237,7 +237,7 @@ namespace Garvanex.Logging.Entries
                     entry.Context.Application.MachineId + ") : " + entry.Ex.Message.Replace(Environment.NewLine, " ");
             else
                 result = "Trace - " + entry.Context.Application.Name + "(" + 
-                    entry.Context.Application.MachineId + ") : " + entry.Ex.Message.Replace(Environment.NewLine, " ");
+                    entry.Context.Application.MachineId + ") : " + entry.Msg.Replace(Environment.NewLine, " ");
             return result.TruncateText(60, " ", "...");
         }
         public override string WriteFull(Entry entry)
