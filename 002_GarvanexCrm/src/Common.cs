@@ -61,9 +61,9 @@ namespace Garvanex.Crm
             Entry entry = new Entry(cr.Context, method_name, message);
             if (ex != null) entry.Ex = ex;
             entry.Type = entryType;
-            // Trace entries are dropped unless the logging mode is Debug. Exceptions are always
+            // Trace entries are dropped unless the logging mode is Verbose. Exceptions are always
             // written.
-            if (cr.LoggingMode == Mode.Debug || entryType == Entry.EntryType.Exception)
+            if (cr.LoggingMode == Mode.Verbose || entryType == Entry.EntryType.Exception)
                 cr.Log.Write(entry);
         }
         #endregion

@@ -18,7 +18,7 @@ namespace Garvanex.Crm
 
             // Every workflow record returned is reassigned, including system ones. A failure
             // partway through leaves the earlier ones already assigned.
-            EntityCollection ec = XrmProvider.RetrieveMultipleEntity(service, "workflow", new string[] { "workflowid" });
+            EntityCollection ec = XrmProvider.RetrieveMultipleEntity(service, "workflow", new string[] { "workflowid" }, null, null, null);
             foreach (Entity e in ec.Entities)
             {
                 Microsoft.Crm.Sdk.Messages.AssignRequest ascReq = new Microsoft.Crm.Sdk.Messages.AssignRequest();

@@ -2,7 +2,6 @@ using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 using System.Data.SqlClient;
 using Microsoft.Crm.Sdk.Messages;
-using Crm;
 using System.Xml;
 using System.Xml.XPath;
 

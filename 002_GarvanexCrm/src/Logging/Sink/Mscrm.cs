@@ -11,7 +11,7 @@ namespace Garvanex.Crm.Logging.Sink
     /// This sink is not usable yet. Adding it to a writer makes every Write call throw
     /// NotImplementedException.
     /// </summary>
-    public class Mscrm : Sink
+    public class Mscrm : Garvanex.Logging.Sinks.Sink
     {
         /// <summary>
         /// Writes the specified entry.
