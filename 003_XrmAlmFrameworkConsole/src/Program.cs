@@ -307,12 +307,12 @@ namespace Xrm.AlmFramework.Console
            
 
             //get latest, checkout and recursive delete folder for Solution
-            args = string.Format(@" get ""{0}..\"" /recursive /login:""{1}\{2}"",""{3}"" /noprompt", folder, tfsDomain, tfsUsername, tfsPassword);
+            args = string.Format(@" get ""{0}.."" /recursive /login:""{1}\{2}"",""{3}"" /noprompt", folder, tfsDomain, tfsUsername, tfsPassword);
             Trace.WriteLine(@"TFS Get Latest: " + tfExePath + " " + HideSecrets(args));
             ExecuteSubProcess(tfExePath, "tf.exe", args);
 
 
-            args = string.Format(@" checkout ""{0}..\"" /recursive /login:""{1}\{2}"",""{3}"" /noprompt", folder, tfsDomain, tfsUsername, tfsPassword);
+            args = string.Format(@" checkout ""{0}.."" /recursive /login:""{1}\{2}"",""{3}"" /noprompt", folder, tfsDomain, tfsUsername, tfsPassword);
             Trace.WriteLine(@"TFS Checkout: " + tfExePath + " " + HideSecrets(args));
             ExecuteSubProcess(tfExePath, "tf.exe", args);
 
@@ -338,7 +338,7 @@ namespace Xrm.AlmFramework.Console
             vsp.Save();
 
             // Check in changes from temp folder  
-            args = string.Format(" add \"{0}\" /recursive /login:\"{1}\\{2}\",\"{3}\" /noprompt", folder, tfsDomain, tfsUsername, tfsPassword);
+            args = string.Format(" add \"{0}\" /recursive /login:\"{1}\\{2}\",\"{3}\" /noprompt", folder.Substring(0, folder.Length - 1), tfsDomain, tfsUsername, tfsPassword);
             Trace.WriteLine("TFS Add: " + tfExePath + " " + HideSecrets(args));
             ExecuteSubProcess(tfExePath, "tf.exe", args);
 
@@ -358,7 +358,7 @@ namespace Xrm.AlmFramework.Console
             }     
 
             // Check in changes from temp folder
-            args = string.Format(@" checkin ""{0}..\"" /recursive /login:""{1}\{2}"",""{3}"" /override:""Automated Build - Source Control Solution"" /noprompt", folder, tfsDomain, tfsUsername, tfsPassword);
+            args = string.Format(@" checkin ""{0}.."" /recursive /login:""{1}\{2}"",""{3}"" /override:""Automated Build - Source Control Solution"" /noprompt", folder, tfsDomain, tfsUsername, tfsPassword);
             Trace.WriteLine("TFS Checkin: " + tfExePath + " " + HideSecrets(args));
             ExecuteSubProcess(tfExePath, "tf.exe", args);
 
