@@ -56,17 +56,10 @@ namespace Garvanex.Tests
             return new Context(Guid.NewGuid(), "Tests", new ApplicationContext("GarvanexTests", "machine1", "Unix 6", "4.0", "1.0.0.0"), new UserContext());
         }
 
-        private static string TempFolder()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "log" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-
         [Fact]
         public void WriterSendsExceptionsAndTracesToTheirOwnSinks()
         {
-            string folder = TempFolder();
+            string folder = Garvanex.Tests.Programs.ProgramsCollection.TempFolder();
             SinkCollection exceptions = new SinkCollection();
             exceptions.Add(new TextFile(new Garvanex.Logging.Sinks.Configuration.TextFile(new FormatText(), folder + "/errors_{yyyyMMdd}.log")));
             SinkCollection traces = new SinkCollection();
@@ -88,7 +81,7 @@ namespace Garvanex.Tests
         [Fact]
         public void TextFileRollsOverPastMaxSize()
         {
-            string folder = TempFolder();
+            string folder = Garvanex.Tests.Programs.ProgramsCollection.TempFolder();
             Garvanex.Logging.Sinks.Configuration.TextFile config = new Garvanex.Logging.Sinks.Configuration.TextFile(new FormatText(), folder + "/trace.log");
             config.MaxSize = 0.0001m;
             TextFile sink = new TextFile(config);
@@ -105,7 +98,7 @@ namespace Garvanex.Tests
         [Fact]
         public void EventLogSinkWritesToTheLocalEventLog()
         {
-            string folder = TempFolder();
+            string folder = Garvanex.Tests.Programs.ProgramsCollection.TempFolder();
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + folder);
             Garvanex.Logging.Sinks.EventLog sink = new Garvanex.Logging.Sinks.EventLog(new Garvanex.Logging.Sinks.Configuration.EventLog(new FormatText(), "GarvanexLog", "."));
 
