@@ -112,7 +112,7 @@ namespace Garvanex.Crm
             Garvanex.Crm.Configuration.Lookup lookupConfig,
             string lookupValue)
         {
-            return XrmProvider.ExecuteLookup(_service, lookupConfig, lookupValue, null);
+            return XrmProvider.ExecuteLookup(_service, lookupConfig, lookupValue, lookupConfig.Filters.Select(f => new KeyValuePair<string, string>(f.Field, f.Value)).ToList());
         }
 
         public static EntityReference ExecuteLookup(
@@ -207,7 +207,7 @@ namespace Garvanex.Crm
                 }
                 else
                 {
-                    result = new EntityReference(lookupConfig.Entity, (Guid)items[0].Attributes[lookupConfig.IdField]);
+                    result = new EntityReference(items[0].LogicalName, (Guid)items[0].Attributes[lookupConfig.IdField]);
                 }
             }
 

@@ -82,8 +82,7 @@ namespace Garvanex.Crm
                 createRequest.Target = webresource;
                 request = createRequest;
             }
-            
-            // solutionUniqueName is never read here, so the resource is not added to any solution.
+            if (!string.IsNullOrEmpty(solutionUniqueName)) request["SolutionUniqueName"] = solutionUniqueName;
             service.Execute(request);
         }
 

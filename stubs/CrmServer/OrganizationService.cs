@@ -213,6 +213,15 @@ namespace Stubs.Crm
         {
             Executed.Add(request.RequestName);
             OrganizationResponse response = new OrganizationResponse { ResponseName = request.RequestName };
+            Entity solution = null;
+            if (request.Parameters.ContainsKey("SolutionUniqueName"))
+            {
+                solution = FindSolution((string)request["SolutionUniqueName"]);
+                if (solution == null)
+                {
+                    throw new InvalidOperationException("Could not find solution " + request["SolutionUniqueName"]);
+                }
+            }
 
             if (request is CreateRequest)
             {
@@ -283,7 +292,34 @@ namespace Stubs.Crm
             {
                 throw new NotSupportedException("Request " + request.RequestName);
             }
+
+            if (solution != null)
+            {
+                Entity target = (Entity)request["Target"];
+                if (target.LogicalName != "webresource")
+                {
+                    throw new NotSupportedException("Solution components of type " + target.LogicalName);
+                }
+                AddRootComponent(solution, 61, (string)target["name"]);
+            }
             return response;
+        }
+
+        /// <summary>
+        /// Adds a root component (type and schema name, as solution.xml names it) to a solution
+        /// unless the solution holds it already.
+        /// </summary>
+        private void AddRootComponent(Entity solution, int type, string schemaName)
+        {
+            if (!RootComponents(solution).Any(c => ((OptionSetValue)c["componenttype"]).Value == type && (string)c["schemaname"] == schemaName))
+            {
+                Create(new Entity("solutioncomponent") { ["solutionid"] = solution.ToEntityReference(), ["componenttype"] = new OptionSetValue(type), ["schemaname"] = schemaName });
+            }
+        }
+
+        private IEnumerable<Entity> RootComponents(Entity solution)
+        {
+            return All("solutioncomponent").Where(c => ((EntityReference)c["solutionid"]).Id == solution.Id);
         }
 
         private Entity FindSolution(string uniqueName)
@@ -303,7 +339,8 @@ namespace Stubs.Crm
                     new XElement("UniqueName", solution["uniquename"]),
                     new XElement("Version", solution["version"]),
                     new XElement("Managed", request.Managed ? 1 : 0),
-                    new XElement("RootComponents")));
+                    new XElement("RootComponents", RootComponents(solution).Select(c => new XElement("RootComponent",
+                        new XAttribute("type", ((OptionSetValue)c["componenttype"]).Value), new XAttribute("schemaName", c["schemaname"]))))));
             using (MemoryStream stream = new MemoryStream())
             {
                 using (ZipArchive zip = new ZipArchive(stream, ZipArchiveMode.Create))
@@ -341,7 +378,11 @@ namespace Stubs.Crm
             solution["ismanaged"] = (string)manifest.Element("Managed") == "1";
             if (solution.Id == Guid.Empty)
             {
-                Create(solution);
+                solution.Id = Create(solution);
+            }
+            foreach (XElement component in manifest.Elements("RootComponents").Elements("RootComponent"))
+            {
+                AddRootComponent(solution, (int)component.Attribute("type"), (string)component.Attribute("schemaName"));
             }
         }
 

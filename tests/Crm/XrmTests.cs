@@ -33,14 +33,18 @@ namespace Garvanex.Tests.Crm
         {
             Guid owner = Guid.NewGuid();
             Guid contoso = service.Create(new Entity("account") { ["name"] = "Contoso", ["statuscode"] = new OptionSetValue(1), ["ownerid"] = new EntityReference("systemuser", owner) });
-            service.Create(new Entity("account") { ["name"] = "Contoso", ["statuscode"] = new OptionSetValue(2) });
+            Guid inactive = service.Create(new Entity("account") { ["name"] = "Contoso", ["statuscode"] = new OptionSetValue(2) });
             List<KeyValuePair<string, string>> filters = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("statuscode", "1") };
 
             Assert.Equal(contoso, XrmProvider.ExecuteLookup(service, new Lookup("account", "name", "accountid"), "contoso", filters).Id);
             Assert.Equal(owner, XrmProvider.ExecuteLookup(service, new Lookup("account", "name", "ownerid"), "Contoso", filters).Id);
             Assert.Equal(Guid.Empty, XrmProvider.ExecuteLookup(service, new Lookup("account", "name", "accountid"), "Fabrikam").Id);
-            Lookup byFetch = new Lookup(true, "accountid", null) { Entity = "account" };
-            Assert.Equal(contoso, XrmProvider.ExecuteLookupXml(service, byFetch, "<fetch><entity name='account'><attribute name='accountid'/><filter><condition attribute='statuscode' operator='eq' value='1'/></filter></entity></fetch>").Id);
+            Lookup withFilter = new Lookup("account", "name", "accountid");
+            withFilter.Filters.Add(new Filter { Field = "statuscode", Value = "2" });
+            Assert.Equal(inactive, XrmProvider.ExecuteLookup(service, withFilter, "Contoso").Id);
+            Lookup byFetch = new Lookup(true, "accountid", null);
+            EntityReference fetched = XrmProvider.ExecuteLookupXml(service, byFetch, "<fetch><entity name='account'><attribute name='accountid'/><filter><condition attribute='statuscode' operator='eq' value='1'/></filter></entity></fetch>");
+            Assert.Equal(new[] { "account", contoso.ToString() }, new[] { fetched.LogicalName, fetched.Id.ToString() });
             Assert.Equal(Guid.Empty, XrmProvider.ExecuteLookupXml(service, byFetch, "<fetch><entity name='account'><attribute name='accountid'/><filter><condition attribute='name' operator='eq' value='none'/></filter></entity></fetch>").Id);
         }
 
@@ -103,8 +107,9 @@ namespace Garvanex.Tests.Crm
         }
 
         [Fact]
-        public void UploadWebResourceCreatesThenUpdates()
+        public void UploadWebResourceCreatesThenUpdatesInTheSolution()
         {
+            service.Create(new Entity("solution") { ["uniquename"] = "Core", ["version"] = "1.0" });
             string file = Path.GetTempFileName();
             File.WriteAllText(file, "alert(1);");
             XrmWebResourceManager.UploadWebResource(service, "Core", "new_/scripts/form.js", XrmWebResourceManager.WebResourceType.Script, file, "Form script");
@@ -116,6 +121,10 @@ namespace Garvanex.Tests.Crm
             Assert.Equal("Form script", resource["displayname"]);
             Assert.Equal(3, ((OptionSetValue)resource["webresourcetype"]).Value);
             Assert.Equal(new[] { "Create", "Update" }, service.Executed);
+            using (ZipArchive zip = new ZipArchive(new MemoryStream(XrmSolutionManager.ExportSolution(service, "Core", false, false, false, false, false, false, false, false, false, false))))
+            {
+                Assert.Equal("<RootComponent type=\"61\" schemaName=\"new_/scripts/form.js\" />", string.Concat(System.Xml.Linq.XElement.Load(zip.GetEntry("solution.xml").Open()).Descendants("RootComponent")));
+            }
         }
 
         [Fact]

@@ -15,7 +15,8 @@ using Xunit;
 namespace Garvanex.Tests
 {
     /// <summary>
-    /// An SMTP server on loopback (Debian's aiosmtpd) that keeps the mails in a maildir.
+    /// An SMTP server on loopback (Debian's aiosmtpd) that keeps the mails in a maildir; given a
+    /// user name and password, it takes mails only after a log-in with them (smtp_auth.py).
     /// </summary>
     public sealed class SmtpServer : IDisposable
     {
@@ -23,13 +24,15 @@ namespace Garvanex.Tests
         public readonly string MailDir = Path.Combine(Path.GetTempPath(), "mail" + Guid.NewGuid().ToString("N"));
         private readonly Process process;
 
-        public SmtpServer()
+        public SmtpServer(string username = null, string password = null)
         {
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             Port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            process = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-m aiosmtpd -n -l 127.0.0.1:" + Port + " -c aiosmtpd.handlers.Mailbox " + MailDir) { UseShellExecute = false });
+            string arguments = username == null ? "-m aiosmtpd -n -l 127.0.0.1:" + Port + " -c aiosmtpd.handlers.Mailbox " + MailDir
+                : string.Join(" ", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../Garvanex/smtp_auth.py"), Port, MailDir, username, password);
+            process = Process.Start(new ProcessStartInfo("/usr/bin/python3", arguments) { UseShellExecute = false });
             for (int i = 0; i < 100; i++)
             {
                 try { new TcpClient("127.0.0.1", Port).Close(); return; }
@@ -137,6 +140,15 @@ namespace Garvanex.Tests
                 string[] mails = server.Mails(2);
                 Assert.Contains(mails, m => m.Contains("To: ops@garvanex.test") && m.Contains("Trace - nightly run done") && m.Contains("Job"));
                 Assert.Contains(mails, m => m.Contains("To: dev@garvanex.test") && m.Contains("sent in the background"));
+            }
+
+            using (SmtpServer server = new SmtpServer("mailer", "s3cret"))
+            {
+                Garvanex.Logging.Sinks.Configuration.Smtp config = new Garvanex.Logging.Sinks.Configuration.Smtp(new FormatText(), "127.0.0.1", server.Port, "mailer", "s3cret", "app@garvanex.test");
+                config.AddressTo.Add("auth@garvanex.test");
+                new Garvanex.Logging.Sinks.Smtp(config).Write(new Entry(NewContext(), "Job", "logged in"));
+
+                Assert.Contains(server.Mails(1), m => m.Contains("To: auth@garvanex.test") && m.Contains("Trace - logged in"));
             }
         }
 

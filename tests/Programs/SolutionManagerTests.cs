@@ -114,6 +114,7 @@ namespace Garvanex.Tests.Programs
         [Fact]
         public void WebResourcesTakeTheirTypeFromTheFolderName()
         {
+            service.Create(new Entity("solution") { ["uniquename"] = "Core", ["version"] = "1.0" });
             string root = ProgramsCollection.TempFolder();
             Directory.CreateDirectory(Path.Combine(root, "Script (JScript)"));
             Directory.CreateDirectory(Path.Combine(root, "Web Page (HTML)"));

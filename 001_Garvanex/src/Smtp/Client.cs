@@ -84,8 +84,8 @@ namespace Garvanex.Smtp
         }
 
         /// <summary>
-        /// Write-only properties, and the values stored here are never passed to the SmtpClient in
-        /// Send.
+        /// Write-only properties. When a user name is set, Send passes both to the SmtpClient as
+        /// its credentials.
         /// </summary>
         public string SmtpUsername
         {
@@ -154,6 +154,7 @@ namespace Garvanex.Smtp
             // A new SmtpClient per call; the previous one is not disposed.
             smtp = new SmtpClient(SmtpServer, SmtpPort);
             smtp.SendCompleted += SendCompleted;
+            if (!string.IsNullOrEmpty(_smtpUsername)) smtp.Credentials = new System.Net.NetworkCredential(_smtpUsername, _smtpPassword);
 
 
             MailMessage msg = new MailMessage();
