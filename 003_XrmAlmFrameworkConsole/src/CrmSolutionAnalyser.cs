@@ -126,18 +126,18 @@ namespace Xrm.AlmFramework.Console
                             // files are skipped here and reported only beside their resource.
                             if (!file.EndsWith(".data.xml"))
                             {
-                                // Only the first ".xml" is removed, for example "a.xml.data.xml"
-                                // gives "a.data.xml".
-                                elementName = System.IO.Path.GetFileName(file).Replace(".xml", "");
+                                // The file name as it stands is the schema name, for example
+                                // "new_config.xml".
+                                elementName = System.IO.Path.GetFileName(file);
 
                                 if (SolutionXml.SelectSingleNode("//ImportExportXml/SolutionManifest/RootComponents/RootComponent[@schemaName='" + elementName + "' and @type='61']", nsmgr) == null
                                     && SolutionXml.SelectSingleNode("//ImportExportXml/SolutionManifest/RootComponents/RootComponent[@id='" + elementName + "' and @type='61']", nsmgr) == null)
                                 {
                                     targets.Add(new Target(Target.TargetType.File, file));
 
-                                    // The companion path is built from the stripped name, for
-                                    // example "x\form.xml" gives "x\form.data.xml".
-                                    string fileData = System.IO.Path.GetDirectoryName(file) + "\\" + elementName + ".data.xml";
+                                    // The companion is the file's path plus ".data.xml", for
+                                    // example "x\form.xml" gives "x\form.xml.data.xml".
+                                    string fileData = file + ".data.xml";
                                     if (System.IO.File.Exists(fileData))
                                     {
                                         targets.Add(new Target(Target.TargetType.File, fileData));

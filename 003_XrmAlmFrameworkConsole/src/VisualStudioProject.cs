@@ -105,13 +105,13 @@ namespace Xrm.AlmFramework.Console
                 }
                 else
                 {
-                    // Folder targets use contains, so any entry whose path merely includes the
-                    // folder path is removed too, including similarly named siblings.
-                    foreach (XmlNode node in Content.SelectNodes("//ns:Project/ns:ItemGroup/ns:Folder[contains(@Include, '" + GetRelativePath(target.Path) + "')]", nsmgr))
+                    // Folder targets remove the folder itself and every entry under it (its path
+                    // followed by a backslash), but not similarly named siblings.
+                    foreach (XmlNode node in Content.SelectNodes("//ns:Project/ns:ItemGroup/ns:Folder[@Include='" + GetRelativePath(target.Path) + "' or starts-with(@Include, '" + GetRelativePath(target.Path) + "\\')]", nsmgr))
                     {
                         node.ParentNode.RemoveChild(node);
                     }
-                    foreach (XmlNode node in Content.SelectNodes("//ns:Project/ns:ItemGroup/ns:Content[contains(@Include, '" + GetRelativePath(target.Path) + "')]", nsmgr))
+                    foreach (XmlNode node in Content.SelectNodes("//ns:Project/ns:ItemGroup/ns:Content[@Include='" + GetRelativePath(target.Path) + "' or starts-with(@Include, '" + GetRelativePath(target.Path) + "\\')]", nsmgr))
                     {
                         node.ParentNode.RemoveChild(node);
                     }
@@ -122,8 +122,10 @@ namespace Xrm.AlmFramework.Console
 
         private string GetRelativePath(string path)
         {
-            // Every occurrence of the project directory is removed, not just a leading one.
-            string returnValue = path.Replace(Directory, "");
+            // Every occurrence of the project directory is removed, not just a leading one. The rest
+            // takes the project's own form: '/' separators (as Mono gives them) become
+            // backslashes, and a doubled separator becomes one.
+            string returnValue = path.Replace(Directory, "").Replace('/', '\\').Replace("\\\\", "\\");
             if (returnValue.EndsWith("\\"))
             {
                 // Drops one trailing backslash, for example "Web\" gives "Web".

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using Xrm.AlmFramework.Console;
 using Xunit;
 
@@ -23,10 +24,11 @@ namespace Garvanex.Tests.Programs
         {
             solution = Path.Combine(work, "Crm", "Solution");
             Write("Other/Solution.xml", "<ImportExportXml><SolutionManifest><UniqueName>Core</UniqueName><RootComponents>" +
-                "<RootComponent type='1' schemaName='account'/><RootComponent type='29' id='{0a1b}'/><RootComponent type='61' schemaName='new_script.js'/>" +
+                "<RootComponent type='1' schemaName='account'/><RootComponent type='29' id='{0a1b}'/><RootComponent type='61' schemaName='new_script.js'/><RootComponent type='61' schemaName='new_config.xml'/><RootComponent type='1' schemaName='new_older'/>" +
                 "<RootComponent type='91' schemaName='Core.Plugins, Version=1.0.0.0'/><RootComponent type='9' schemaName='new_kept_set'/></RootComponents></SolutionManifest></ImportExportXml>");
             Write("Entities/account/Entity.xml", "<Entity/>");
             Write("Entities/new_old/Entity.xml", "<Entity/>");
+            Write("Entities/new_older/Entity.xml", "<Entity/>");
             Write("PluginAssemblies/CorePlugins-1/CorePlugins.dll.data.xml", "<PluginAssembly FullName='Core.Plugins, Version=1.0.0.0'/>");
             Write("PluginAssemblies/OldPlugins-2/OldPlugins.dll.data.xml", "<PluginAssembly FullName='Old.Plugins, Version=1.0.0.0'/>");
             Write("Workflows/Approve.xaml", "<Activity/>");
@@ -34,8 +36,10 @@ namespace Garvanex.Tests.Programs
             Write("Workflows/Old.xaml", "<Activity/>");
             Write("Workflows/Old.xaml.data.xml", "<Workflow WorkflowId='{9f9f}'/>");
             Write("WebResources/new_script.js", "var a;");
-            Write("WebResources/new_gone.js", "var b;");
-            Write("WebResources/new_gone.js.data.xml", "<WebResource/>");
+            Write("WebResources/new_config.xml", "<config/>");
+            Write("WebResources/new_config.xml.data.xml", "<WebResource/>");
+            Write("WebResources/new_gone.xml", "<gone/>");
+            Write("WebResources/new_gone.xml.data.xml", "<WebResource/>");
             Write("OptionSets/new_kept_set.xml", "<optionset/>");
             Write("OptionSets/new_gone_set.xml", "<optionset/>");
             Write("Roles/Old Role.xml", "<Role/>");
@@ -47,6 +51,30 @@ namespace Garvanex.Tests.Programs
             string path = Path.Combine(solution, relativePath);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, text);
+        }
+
+        /// <summary>
+        /// The solution folder, its subfolders and files as Visual Studio lists them in the
+        /// project: kind, then the path relative to the project with backslashes.
+        /// </summary>
+        private string[] TreeItems()
+        {
+            return Directory.GetDirectories(solution, "*", SearchOption.AllDirectories).Select(d => "Folder " + d).Concat(new[] { "Folder " + solution })
+                .Concat(Directory.GetFiles(solution, "*", SearchOption.AllDirectories).Select(f => "Content " + f))
+                .Select(i => i.Replace(Path.Combine(work, "Crm") + "/", "").Replace('/', '\\')).OrderBy(i => i).ToArray();
+        }
+
+        private string WriteProject(IEnumerable<string> items)
+        {
+            string projectFile = Path.Combine(work, "Crm", "Crm.csproj");
+            File.WriteAllText(projectFile, "<Project ToolsVersion=\"4.0\" xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\"><ItemGroup>" +
+                string.Concat(items.Select(i => i.Split(new[] { ' ' }, 2)).Select(i => string.Format("<{0} Include=\"{1}\" />", i[0], i[1]))) + "</ItemGroup></Project>");
+            return projectFile;
+        }
+
+        private static string[] ProjectItems(string projectFile)
+        {
+            return XDocument.Load(projectFile).Descendants().Where(e => e.Attribute("Include") != null).Select(e => e.Name.LocalName + " " + (string)e.Attribute("Include")).OrderBy(i => i).ToArray();
         }
 
         private static string Normal(string path)
@@ -72,7 +100,7 @@ namespace Garvanex.Tests.Programs
         {
             List<CrmSolutionAnalyser.Target> targets = new CrmSolutionAnalyser(Path.Combine(solution, "Other/Solution.xml")).IdentifyDeletions(solution + "/");
 
-            string[] expected = { "Entities/new_old", "PluginAssemblies/OldPlugins-2", "Workflows/Old.xaml.data.xml", "Workflows/Old.xaml", "WebResources/new_gone.js", "WebResources/new_gone.js.data.xml", "OptionSets/new_gone_set.xml" };
+            string[] expected = { "Entities/new_old", "PluginAssemblies/OldPlugins-2", "Workflows/Old.xaml.data.xml", "Workflows/Old.xaml", "WebResources/new_gone.xml", "WebResources/new_gone.xml.data.xml", "OptionSets/new_gone_set.xml" };
             Assert.Equal(expected.Select(p => Path.Combine(solution, p)).OrderBy(p => p), targets.Select(t => Normal(t.Path)).OrderBy(p => p));
             Assert.Equal(CrmSolutionAnalyser.Target.TargetType.Folder, targets.Single(t => t.Path.EndsWith("new_old")).Type);
         }
@@ -80,25 +108,18 @@ namespace Garvanex.Tests.Programs
         [Fact]
         public void ProjectFilesAreAddedRemovedAndSaved()
         {
-            string projectFile = Path.Combine(work, "Crm", "Crm.csproj");
-            File.WriteAllText(projectFile, "<Project xmlns='http://schemas.microsoft.com/developer/msbuild/2003'><ItemGroup><Content Include='Keep.txt' /></ItemGroup></Project>");
+            string projectFile = WriteProject(TreeItems().Concat(new[] { "Content Keep.txt" }));
+            Write("Entities/account/FormXml/main.xml", "<form/>");
 
             VisualStudioProject project = new VisualStudioProject(projectFile);
             project.AddFiles(solution);
+            project.Remove(new List<CrmSolutionAnalyser.Target> { new CrmSolutionAnalyser.Target(CrmSolutionAnalyser.Target.TargetType.Folder, Path.Combine(solution, "Entities/new_old")), new CrmSolutionAnalyser.Target(CrmSolutionAnalyser.Target.TargetType.File, Path.Combine(solution, "WebResources/new_gone.xml")) });
             project.Save();
-            project = new VisualStudioProject(projectFile);
-            project.AddFiles(solution);
-            project.Remove(new List<CrmSolutionAnalyser.Target> { new CrmSolutionAnalyser.Target(CrmSolutionAnalyser.Target.TargetType.Folder, Path.Combine(solution, "Entities/new_old")), new CrmSolutionAnalyser.Target(CrmSolutionAnalyser.Target.TargetType.File, Path.Combine(solution, "WebResources/new_gone.js")) });
-            project.Save();
+            Directory.Delete(Path.Combine(solution, "Entities/new_old"), true);
+            File.Delete(Path.Combine(solution, "WebResources/new_gone.xml"));
 
-            string saved = File.ReadAllText(projectFile);
-            Assert.DoesNotContain("xmlns=\"\"", saved);
-            Assert.Contains("Include=\"Keep.txt\"", saved);
-            Assert.Equal(1, saved.Split(new[] { "Entities/account/Entity.xml\"" }, StringSplitOptions.None).Length - 1);
-            Assert.Contains("<Folder Include=\"/Solution\"", saved);
-            Assert.DoesNotContain("new_old", saved);
-            Assert.DoesNotContain("new_gone.js\"", saved);
-            Assert.Contains("new_gone.js.data.xml", saved);
+            Assert.DoesNotContain("xmlns=\"\"", File.ReadAllText(projectFile));
+            Assert.Equal(TreeItems().Concat(new[] { "Content Keep.txt" }).OrderBy(i => i), ProjectItems(projectFile));
         }
 
         [Fact]
@@ -118,25 +139,19 @@ namespace Garvanex.Tests.Programs
         [Fact]
         public void SourceControlSolutionUpdatesTheProjectAndDeletesStaleItems()
         {
-            string projectFile = Path.Combine(work, "Crm", "Crm.csproj");
-            File.WriteAllText(projectFile, "<Project xmlns='http://schemas.microsoft.com/developer/msbuild/2003'></Project>");
-            // The project as an earlier run left it: the folder is given with a trailing backslash.
-            VisualStudioProject project = new VisualStudioProject(projectFile);
-            project.AddFiles(solution + "\\");
-            project.Save();
+            string projectFile = WriteProject(TreeItems());
             Write("Entities/account/FormXml/main.xml", "<form/>");
             string log = Path.Combine(work, "alm_{yyyyMMdd}.log");
 
             Tuple<int, string> run = ProgramsCollection.Start(Console, "SourceControlSolution /SolutionName:Core /Folder:" + solution + " /ProjectFile:" + projectFile + " /DeployWebResources:" + Path.Combine(solution, "WebResources") +
                 " /CrmUrl:http://127.0.0.1:9/XRMServices/2011/Organization.svc /TfsDomain:CORP /TfsUsername:tfs /TfsPassword:Secret9 /IncrementVersion /Log:" + log + " /Nologo " + Tools());
 
-            string saved = File.ReadAllText(projectFile);
-            Assert.Contains("Entities/account/FormXml/main.xml", saved);
-            Assert.DoesNotContain("new_old", saved);
-            Assert.DoesNotContain("OldPlugins", saved);
+            Assert.Equal(TreeItems(), ProjectItems(projectFile));
             Assert.False(Directory.Exists(Path.Combine(solution, "Entities/new_old")));
-            Assert.False(File.Exists(Path.Combine(solution, "WebResources/new_gone.js")));
-            Assert.True(File.Exists(Path.Combine(solution, "WebResources/new_script.js")));
+            Assert.False(File.Exists(Path.Combine(solution, "WebResources/new_gone.xml")));
+            Assert.True(File.Exists(Path.Combine(solution, "WebResources/new_config.xml")));
+            Assert.True(File.Exists(Path.Combine(solution, "Entities/new_older/Entity.xml")));
+            Assert.Contains(@"Content Solution\Entities\account\FormXml\main.xml", TreeItems());
             Assert.Contains("ImportWebResources /Directory:", run.Item2);
             Assert.Contains("Export /OutputPath:", run.Item2);
             Assert.Contains("/IncrementVersion", run.Item2);
