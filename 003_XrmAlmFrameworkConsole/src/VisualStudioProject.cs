@@ -93,6 +93,10 @@ namespace Xrm.AlmFramework.Console
         /// </summary>
         public void Remove(List<CrmSolutionAnalyser.Target> targets)
         {
+            // Items added in this session carry an empty xmlns; dropping it and reloading, as Save
+            // does, puts them into the MSBuild namespace, so the queries below find them too.
+            this.Content.LoadXml(Content.OuterXml.Replace("xmlns=\"\"", ""));
+
             foreach (CrmSolutionAnalyser.Target target in targets)
             {
                 if (target.Type == CrmSolutionAnalyser.Target.TargetType.File)
@@ -148,7 +152,7 @@ namespace Xrm.AlmFramework.Console
             {
                 XmlDocumentFragment fragment = Content.CreateDocumentFragment();
                 // The empty xmlns is written so the new element is not placed in the MSBuild
-                // namespace; Save strips it again.
+                // namespace; Remove and Save strip it again.
                 fragment.InnerXml = "<Folder Include='" + relativeFolderPath + "' xmlns=''/>";
                 rootNode.AppendChild(fragment);
             }
@@ -197,7 +201,7 @@ namespace Xrm.AlmFramework.Console
             if (Content.SelectSingleNode("//ns:Project/ns:ItemGroup[ns:Content]", nsmgr) == null)
             {
                 // Also looks for un-namespaced groups, such as one appended earlier in this
-                // session before Save.
+                // session before Remove or Save.
                 if (Content.SelectSingleNode("//ns:Project/ItemGroup[Content]", nsmgr) == null)
                 {
                     XmlNode projectNode = Content.SelectSingleNode("//ns:Project", nsmgr);

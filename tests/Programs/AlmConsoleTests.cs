@@ -140,7 +140,10 @@ namespace Garvanex.Tests.Programs
         public void SourceControlSolutionUpdatesTheProjectAndDeletesStaleItems()
         {
             string projectFile = WriteProject(TreeItems());
+            // Not yet in the project: a new file, and a stale component's folder and file.
             Write("Entities/account/FormXml/main.xml", "<form/>");
+            Write("Entities/new_oldthing/Entity.xml", "<Entity/>");
+            Write("OptionSets/new_late_set.xml", "<optionset/>");
             string log = Path.Combine(work, "alm_{yyyyMMdd}.log");
 
             Tuple<int, string> run = ProgramsCollection.Start(Console, "SourceControlSolution /SolutionName:Core /Folder:" + solution + " /ProjectFile:" + projectFile + " /DeployWebResources:" + Path.Combine(solution, "WebResources") +
@@ -148,6 +151,8 @@ namespace Garvanex.Tests.Programs
 
             Assert.Equal(TreeItems(), ProjectItems(projectFile));
             Assert.False(Directory.Exists(Path.Combine(solution, "Entities/new_old")));
+            Assert.False(Directory.Exists(Path.Combine(solution, "Entities/new_oldthing")));
+            Assert.False(File.Exists(Path.Combine(solution, "OptionSets/new_late_set.xml")));
             Assert.False(File.Exists(Path.Combine(solution, "WebResources/new_gone.xml")));
             Assert.True(File.Exists(Path.Combine(solution, "WebResources/new_config.xml")));
             Assert.True(File.Exists(Path.Combine(solution, "Entities/new_older/Entity.xml")));
