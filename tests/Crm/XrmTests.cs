@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Web.Services.Protocols;
+using System.Xml.Linq;
 using Garvanex.Crm;
 using Garvanex.Crm.Configuration;
 using Microsoft.Xrm.Sdk;
@@ -44,7 +45,8 @@ namespace Garvanex.Tests.Crm
             Assert.Equal(inactive, XrmProvider.ExecuteLookup(service, withFilter, "Contoso").Id);
             Lookup byFetch = new Lookup(true, "accountid", null);
             EntityReference fetched = XrmProvider.ExecuteLookupXml(service, byFetch, "<fetch><entity name='account'><attribute name='accountid'/><filter><condition attribute='statuscode' operator='eq' value='1'/></filter></entity></fetch>");
-            Assert.Equal(new[] { "account", contoso.ToString() }, new[] { fetched.LogicalName, fetched.Id.ToString() });
+            Assert.Equal(contoso, fetched.Id);
+            Assert.Equal("account", fetched.LogicalName);
             Assert.Equal(Guid.Empty, XrmProvider.ExecuteLookupXml(service, byFetch, "<fetch><entity name='account'><attribute name='accountid'/><filter><condition attribute='name' operator='eq' value='none'/></filter></entity></fetch>").Id);
         }
 
@@ -123,7 +125,7 @@ namespace Garvanex.Tests.Crm
             Assert.Equal(new[] { "Create", "Update" }, service.Executed);
             using (ZipArchive zip = new ZipArchive(new MemoryStream(XrmSolutionManager.ExportSolution(service, "Core", false, false, false, false, false, false, false, false, false, false))))
             {
-                Assert.Equal("<RootComponent type=\"61\" schemaName=\"new_/scripts/form.js\" />", string.Concat(System.Xml.Linq.XElement.Load(zip.GetEntry("solution.xml").Open()).Descendants("RootComponent")));
+                Assert.Equal("<RootComponent type=\"61\" schemaName=\"new_/scripts/form.js\" />", string.Concat(XElement.Load(zip.GetEntry("solution.xml").Open()).Descendants("RootComponent")));
             }
         }
 
