@@ -306,14 +306,14 @@ namespace Stubs.Crm
         }
 
         /// <summary>
-        /// Adds a root component (type and schema name, as solution.xml names it) to a solution
+        /// Adds a root component (type and schema name or id, as solution.xml names it) to a solution
         /// unless the solution holds it already.
         /// </summary>
-        private void AddRootComponent(Entity solution, int type, string schemaName)
+        private void AddRootComponent(Entity solution, int type, string schemaName, Guid? objectId = null)
         {
-            if (!RootComponents(solution).Any(c => ((OptionSetValue)c["componenttype"]).Value == type && (string)c["schemaname"] == schemaName))
+            if (!RootComponents(solution).Any(c => ((OptionSetValue)c["componenttype"]).Value == type && (string)c["schemaname"] == schemaName && (Guid?)c["objectid"] == objectId))
             {
-                Create(new Entity("solutioncomponent") { ["solutionid"] = solution.ToEntityReference(), ["componenttype"] = new OptionSetValue(type), ["schemaname"] = schemaName });
+                Create(new Entity("solutioncomponent") { ["solutionid"] = solution.ToEntityReference(), ["componenttype"] = new OptionSetValue(type), ["schemaname"] = schemaName, ["objectid"] = objectId });
             }
         }
 
@@ -340,7 +340,7 @@ namespace Stubs.Crm
                     new XElement("Version", solution["version"]),
                     new XElement("Managed", request.Managed ? 1 : 0),
                     new XElement("RootComponents", RootComponents(solution).Select(c => new XElement("RootComponent",
-                        new XAttribute("type", ((OptionSetValue)c["componenttype"]).Value), new XAttribute("schemaName", c["schemaname"]))))));
+                        new XAttribute("type", ((OptionSetValue)c["componenttype"]).Value), c["schemaname"] != null ? new XAttribute("schemaName", c["schemaname"]) : new XAttribute("id", ((Guid)c["objectid"]).ToString("B")))))));
             using (MemoryStream stream = new MemoryStream())
             {
                 using (ZipArchive zip = new ZipArchive(stream, ZipArchiveMode.Create))
@@ -382,7 +382,7 @@ namespace Stubs.Crm
             }
             foreach (XElement component in manifest.Elements("RootComponents").Elements("RootComponent"))
             {
-                AddRootComponent(solution, (int)component.Attribute("type"), (string)component.Attribute("schemaName"));
+                AddRootComponent(solution, (int)component.Attribute("type"), (string)component.Attribute("schemaName"), (Guid?)component.Attribute("id"));
             }
         }
 
