@@ -71,19 +71,21 @@ namespace Garvanex.Crm.Configuration
             // First check to see whether there is an instance.
             if (instance == null)
             {
-                // Double-checked creation: the null test before the mutex is repeated only outside
-                // the lock. Two callers can therefore both construct an instance, and the last one
-                // wins.
+                // Double-checked creation: the null test is repeated inside the mutex, so only one
+                // caller constructs the instance.
                 Garvanex.Configuration.AppSettings.Mutex.WaitOne();
 
                 Exception e = null;
                 try
                 {
-                    // The instance is assigned before it is loaded. Until LoadConfiguration
-                    // finishes, another thread that sees a non-null instance can read null Log,
-                    // Context or Crm.
-                    instance = new AppSettings();
-                    instance.LoadConfiguration();
+                    // The instance is assigned only once it is loaded, so another thread never
+                    // reads null Log, Context or Crm.
+                    if (instance == null)
+                    {
+                        AppSettings settings = new AppSettings();
+                        settings.LoadConfiguration();
+                        instance = settings;
+                    }
                 }
                 catch (Exception ex)
                 {
