@@ -48,9 +48,9 @@ namespace Garvanex.Tests
         {
             string secret = new Crypto().Rijndael("Server=db;Database=crm", Crypto.Action.Encrypt, "main<CONNECTION_KEY_SUFFIX>");
             string name = TestSettings.Write(
-                "<application name='42'/><appSettings><add key='a' value='global'/><add key='b' value='global'/></appSettings>" +
+                "<application name='42'/><appSettings><!-- shared --><add key='a' value='global'/><add key='b' value='global'/></appSettings>" +
                 "<machine><add name='default' settings='main'/></machine>" +
-                "<settings id='main'><appSettings><add key='b' value='machine'/><add key='c' value='machine'/></appSettings>" +
+                "<settings id='main'><appSettings><!-- this machine --><add key='b' value='machine'/><add key='c' value='machine'/></appSettings>" +
                 "<Garvanex.Logging Mode='ExceptionOnly'><exception><sinks>" +
                 "<sink name='Garvanex.Logging.Sinks.TextFile'><formatter>Garvanex.Logging.Entries.FormatText, Garvanex</formatter><filePath>/tmp/x.log</filePath><maxSize>2</maxSize></sink>" +
                 "<sink name='Garvanex.Logging.Sinks.Smtp'><formatter>Garvanex.Logging.Entries.FormatXml, Garvanex</formatter><smtpServer>127.0.0.1</smtpServer><smtpPort>2525</smtpPort><smtpUsername/><smtpPassword/><addressFrom>a@b.c</addressFrom><addressTo><email>x@y.z</email></addressTo></sink>" +
@@ -105,9 +105,9 @@ namespace Garvanex.Tests
             settings.Settings["block"] = "changed";
             settings.Settings.Add("added", "new");
 
-            // Under the test runner there is no entry assembly, so the file itself is not
-            // written (Save swallows that); the settings block is updated first.
-            settings.Save();
+            // Under the test runner there is no entry assembly, so the file itself can not be
+            // written and Save says so; the settings block is updated first.
+            Assert.Throws<NullReferenceException>(() => settings.Save());
 
             Assert.Equal("changed", settings.Xml.SelectSingleNode("/configuration/settings[@id='s']/appSettings/add[@key='block']/@value").Value);
             Assert.Equal("new", settings.Xml.SelectSingleNode("/configuration/settings[@id='s']/appSettings/add[@key='added']/@value").Value);

@@ -8,6 +8,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Web;
+using System.Xml.Linq;
 using Garvanex.Logging.Entries;
 using Garvanex.Logging.Sinks;
 using Xunit;
@@ -140,6 +141,14 @@ namespace Garvanex.Tests
                 string[] mails = server.Mails(2);
                 Assert.Contains(mails, m => m.Contains("To: ops@garvanex.test") && m.Contains("Trace - nightly run done") && m.Contains("Job"));
                 Assert.Contains(mails, m => m.Contains("To: dev@garvanex.test") && m.Contains("sent in the background"));
+
+                string attachment = Path.Combine(Garvanex.Tests.Programs.ProgramsCollection.TempFolder(), "report.txt");
+                File.WriteAllText(attachment, "first report");
+                client.Async = false;
+                client.Attach.Add(attachment);
+                client.Send();
+                File.WriteAllText(attachment, "the file is free once sent");
+                Assert.Contains(server.Mails(3), m => m.Contains("report.txt"));
             }
 
             using (SmtpServer server = new SmtpServer("mailer", "s3cret"))
@@ -159,6 +168,7 @@ namespace Garvanex.Tests
             cmd.Parameters.AddWithValue("@id", 7);
             cmd.Parameters.Add(new SqlParameter("@note", DBNull.Value));
             cmd.Parameters.Add(new SqlParameter("@total", SqlDbType.Int) { Direction = ParameterDirection.Output, Value = 12 });
+            cmd.Parameters.Add(new SqlParameter("@shipped", SqlDbType.DateTime) { Direction = ParameterDirection.Output });
             entry.SqlCmd = cmd;
             entry.HttpRequest = new HttpRequest("", "http://crm.test/orders/list.aspx", "page=2&sort=name");
             return entry;
@@ -174,7 +184,7 @@ namespace Garvanex.Tests
             Assert.Contains("CONTEXT: " + entry.Context.Id, text);
             Assert.Contains("MACHINE: machine1 - Unix 6", text);
             Assert.Contains("EXECPTION: sql failed", text);
-            Assert.Contains("DECLARE @total INT", text);
+            Assert.Contains("DECLARE @total INT,@shipped DATETIME", text);
             Assert.Contains("SELECT @total='12'", text);
             Assert.Contains("EXEC usp_GetOrder @id='7', @note=NULL, @total=@total OUTPUT", text);
             Assert.Contains("HTTP REQUEST: page=2&sort=name", text);
@@ -191,7 +201,8 @@ namespace Garvanex.Tests
 
             Assert.Contains("EXECPTION: sql failed", text);
             Assert.DoesNotContain("usp_GetOrder", text);
-            Assert.Contains("HTTP REQUEST: page=2&sort=name", text);
+            Assert.Contains("HTTP REQUEST: /orders/list.aspx", text);
+            Assert.DoesNotContain("page=2", text);
             Assert.True(shortText.Length <= 60);
             Assert.StartsWith("Trace - GarvanexTests(machine1) : a long", shortText);
             Assert.EndsWith("...", shortText);
@@ -202,12 +213,16 @@ namespace Garvanex.Tests
         {
             Entry entry = EntryWithSqlAndRequest();
             entry.Ex.Data["order"] = "7";
+            entry.Ex.Data["note"] = "<b>&";
+            entry.Context.User.Username = "O'Neil & \"Co\" <sales>";
 
             string xml = new FormatXml().WriteFull(entry);
+            XElement parsed = XElement.Parse(xml);
 
             Assert.StartsWith("<entry type=\"Exception\" requestId=\"" + entry.Context.Id + "\" >", xml);
             Assert.Contains("<machine id=\"machine1\" os=\"Unix 6\" />", xml);
-            Assert.Contains("<message>sql+failed" + Environment.NewLine + "Data:" + Environment.NewLine + "order=7</message>", xml);
+            Assert.Equal("O'Neil & \"Co\" <sales>", (string)parsed.Element("context").Element("session").Attribute("username"));
+            Assert.Equal("sql+failed" + "\n" + "Data:" + "\n" + "order=7" + "\n" + "note=%3cb%3e%26" + "\n", (string)parsed.Element("exception").Element("message"));
             Assert.Contains("<sql>" + HttpUtility.UrlEncode("DECLARE @total INT"), xml);
             Assert.Contains(HttpUtility.UrlEncode("EXEC usp_GetOrder @id='7'"), xml);
             Assert.Contains("<httpRequest><uri>%2forders%2flist.aspx</uri><parameters>page%3d2%26sort%3dname</parameters></httpRequest>", xml);

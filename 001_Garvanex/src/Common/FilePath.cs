@@ -42,9 +42,10 @@ namespace Garvanex.Common
 
         public string Name { get { return System.IO.Path.GetFileName(_path); } }
         /// <summary>
-        /// Always ends in a backslash so file names can be appended directly.
+        /// Always ends in a backslash so file names can be appended directly; a bare file name is
+        /// taken in the current folder.
         /// </summary>
-        public string Directory { get { return System.IO.Path.GetDirectoryName(_path) + "\\"; } }
+        public string Directory { get { return System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(_path)) + "\\"; } }
 
         /// <summary>
         /// True for a drive path such as C:\x; UNC paths count as not local.

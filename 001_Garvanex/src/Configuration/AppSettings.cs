@@ -217,10 +217,10 @@ namespace Garvanex.Configuration
 
                 if( node.ChildNodes != null )
                 {
-                    foreach (XmlNode xnSetting in node.ChildNodes)
+                    foreach (XmlNode xnSetting in node.SelectNodes("*"))
                     {
-                        // Every child must carry key and value attributes; a comment node or an
-                        // element without them throws here.
+                        // Every child element must carry key and value attributes; an element
+                        // without them throws here. Comments are passed over.
                         Settings.Add(xnSetting.Attributes["key"].Value, xnSetting.Attributes["value"].Value);
                     }
                 }
@@ -235,7 +235,7 @@ namespace Garvanex.Configuration
             // app settings can (and should) be overridden in the machine settings so read & process over
             if (xnSettings.SelectSingleNode("appSettings") != null)
             {
-                foreach (XmlNode xnSetting in xnSettings.SelectSingleNode("appSettings").ChildNodes)
+                foreach (XmlNode xnSetting in xnSettings.SelectSingleNode("appSettings").SelectNodes("*"))
                 {
                     // A later entry with the same key overwrites the earlier one, so machine
                     // values win over the global appSettings.
@@ -430,9 +430,8 @@ namespace Garvanex.Configuration
                 // optional settings
                 if (node.SelectSingleNode("maxSize") != null)
                 {
-                    // decimal.Parse uses the current culture, so "1.5" can fail or misread on
-                    // machines with a comma decimal separator.
-                    cfg.MaxSize = decimal.Parse(node.SelectSingleNode("maxSize").InnerText);
+                    // Read with the invariant culture, so "1.5" means the same on every machine.
+                    cfg.MaxSize = decimal.Parse(node.SelectSingleNode("maxSize").InnerText, System.Globalization.CultureInfo.InvariantCulture);
                 }
 
 
@@ -487,27 +486,21 @@ namespace Garvanex.Configuration
         }
 
         /// <summary>
-        /// Writes under the user's AppData folder, not back to the file that was loaded, and
-        /// swallows every failure, so a failed save goes unreported.
+        /// Writes under the user's AppData folder, not back to the file that was loaded. A failure
+        /// (no appSettings element in the block, no entry assembly, no access) is thrown to the
+        /// caller.
         /// </summary>
         public virtual void Save()
         {
 
-            try
-            {
-                SerializeSettings();
+            SerializeSettings();
 
-                // Save revised file
-                if (!Directory.Exists(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\" + Assembly.GetEntryAssembly().GetName().Name))
-                    Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\" + Assembly.GetEntryAssembly().GetName().Name);
+            // Save revised file
+            if (!Directory.Exists(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\" + Assembly.GetEntryAssembly().GetName().Name))
+                Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\" + Assembly.GetEntryAssembly().GetName().Name);
 
-                ConfigXml.Save(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\" + Assembly.GetEntryAssembly().GetName().Name + "\\Garvanex.config.xml");
+            ConfigXml.Save(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\" + Assembly.GetEntryAssembly().GetName().Name + "\\Garvanex.config.xml");
 
-
-            }
-            catch
-            {
-            }
         }
 
         /// <summary>

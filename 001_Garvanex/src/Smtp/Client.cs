@@ -26,7 +26,7 @@ namespace Garvanex.Smtp
         protected string _subject;
 
         protected string _body;
-        protected string _priority;
+        protected string _priority = MsgPriority.Medium.ToString();
         protected MsgFormat _format = MsgFormat.Text;
         protected StringCollection _attach = new StringCollection();
 
@@ -123,7 +123,6 @@ namespace Garvanex.Smtp
 
         public virtual MsgPriority Priority
         {
-            // Throws if Priority was never set, because _priority is then null.
             get { return (MsgPriority)Enum.Parse(typeof(MsgPriority), _priority); }
             set { _priority = value.ToString(); }
         }
@@ -151,7 +150,8 @@ namespace Garvanex.Smtp
             // The id starts at 1 per instance and is the userState passed with SendAsync, so
             // handlers can tell messages apart.
             msgId++;
-            // A new SmtpClient per call; the previous one is not disposed.
+            // A new SmtpClient per call; a synchronous send disposes it and the message (with the
+            // attachments' files) once sent.
             smtp = new SmtpClient(SmtpServer, SmtpPort);
             smtp.SendCompleted += SendCompleted;
             if (!string.IsNullOrEmpty(_smtpUsername)) smtp.Credentials = new System.Net.NetworkCredential(_smtpUsername, _smtpPassword);
@@ -176,6 +176,7 @@ namespace Garvanex.Smtp
             msg.Subject = Subject;
             msg.Body = Body;
             msg.IsBodyHtml = Convert.ToBoolean(Format == MsgFormat.Html ? true : false);
+            msg.Priority = Priority == MsgPriority.High ? MailPriority.High : (Priority == MsgPriority.Low ? MailPriority.Low : MailPriority.Normal);
 
             foreach (string item in Attach)
             {
@@ -190,7 +191,14 @@ namespace Garvanex.Smtp
             }
             else
             {
-                smtp.Send(msg);
+                // The attachments are disposed on their own too: Mono's MailMessage leaves their
+                // files open.
+                using (smtp)
+                using (msg)
+                using (msg.Attachments)
+                {
+                    smtp.Send(msg);
+                }
             }
 
             return msgId;

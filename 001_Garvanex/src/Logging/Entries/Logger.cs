@@ -75,6 +75,24 @@ namespace Garvanex.Logging.Entries
                                         sDecl = sDecl + " VARBINARY(4000),";
                                         break;
                                     }
+                                case ("date"):
+                                case ("datetime"):
+                                case ("datetime2"):
+                                    {
+                                        sDecl = sDecl + " DATETIME,";
+                                        break;
+                                    }
+                                case ("guid"):
+                                    {
+                                        sDecl = sDecl + " UNIQUEIDENTIFIER,";
+                                        break;
+                                    }
+                                case ("single"):
+                                case ("double"):
+                                    {
+                                        sDecl = sDecl + " FLOAT,";
+                                        break;
+                                    }
 
                             }
                             sSelect = sSelect + param.ParameterName.ToString() + "=";
@@ -291,7 +309,9 @@ namespace Garvanex.Logging.Entries
             string sSensText = "";
             if (Req != null)
             {
-                sSensText = "HTTP REQUEST: " + GetHttpRequest(Req);
+                // Only the page is written: the parameters hold form fields, cookies and server
+                // variables, such as passwords and session tokens.
+                sSensText = "HTTP REQUEST: " + Req.Url.AbsolutePath;
             }
             return sSensText;
         }
@@ -333,10 +353,10 @@ namespace Garvanex.Logging.Entries
             string result = "";
             if (ctx != null)
             {
-                result = "<context id=\"" + ctx.Id + "\" source=\"" + ctx.Source + "\" date=\"" + DateTime.Now.ToLongDateString() +
+                result = "<context id=\"" + ctx.Id + "\" source=\"" + HttpUtility.HtmlAttributeEncode(ctx.Source) + "\" date=\"" + DateTime.Now.ToLongDateString() +
                     "\" time=\"" + DateTime.Now.ToLongTimeString() + "\" milliseconds=\"" + string.Format("{0:fff}", DateTime.Now) + 
                     "\"><machine id=\"" + ctx.Application.MachineId + "\" os=\"" + ctx.Application.OsVersion +
-                       "\" /><session username=\"" + ctx.User.Username + "\" userinfo=\"" + ctx.User.Info + "\" /></context>" + Environment.NewLine;
+                       "\" /><session username=\"" + HttpUtility.HtmlAttributeEncode(ctx.User.Username) + "\" userinfo=\"" + HttpUtility.HtmlAttributeEncode(ctx.User.Info) + "\" /></context>" + Environment.NewLine;
             }
             return result;
         }
@@ -353,7 +373,7 @@ namespace Garvanex.Logging.Entries
                     result = result + Environment.NewLine + "Data:" + Environment.NewLine;
                     foreach (string key in ex.Data.Keys)
                     {
-                        result = result + key + "=" + Convert.ToString(ex.Data[key]);
+                        result = result + HttpUtility.UrlEncode(key) + "=" + HttpUtility.UrlEncode(Convert.ToString(ex.Data[key])) + Environment.NewLine;
                     }
                 }
 

@@ -24,6 +24,7 @@ namespace Garvanex.Logging.Sinks
             else
                 log.WriteEntry(this.Config.Formatter.WriteFull(entry), System.Diagnostics.EventLogEntryType.Information);
 
+            log.Dispose();
             log = null;
         }
     }

@@ -102,10 +102,14 @@ namespace Garvanex.Logging.Sinks
         private int getNextSeed(FilePath logFile)
         {
             string name = logFile.Name.Replace(logFile.Extension, "");
-            int seed = 1;
+            int seed;
             if (name.IndexOf("__") > -1 && int.TryParse(name.Substring(name.IndexOf("__") + 2), out seed))
             {
                 seed++;
+            }
+            else
+            {
+                seed = 1;
             }
             return seed;
         }
