@@ -40,7 +40,7 @@ namespace Garvanex.Crm
         /// <param name="message">The message.</param>
         public static void LogTrace(string message)
         {
-            // Calls LogEntry directly, so LogEntry's stack frame 1 is this overload, not the
+            // LogEntry passes over this class's own frames, so the entry is named after the
             // original caller.
             LogEntry(message, Entry.EntryType.Trace);
         }
@@ -53,9 +53,11 @@ namespace Garvanex.Crm
         /// <param name="ex">The exception, if any.</param>
         public static void LogEntry(string message, Entry.EntryType entryType, Exception ex = null)
         {
-            // Frame 1 is the immediate caller. Inlining or calls routed through the LogTrace
-            // overloads change which method gets named.
-            System.Reflection.MethodBase method = new System.Diagnostics.StackFrame(1).GetMethod();
+            // The first frame outside this class is the caller, also when the call came through
+            // the LogTrace overloads. Inlining can still change which method gets named.
+            int frame = 1;
+            System.Reflection.MethodBase method = new System.Diagnostics.StackFrame(frame).GetMethod();
+            while (method.DeclaringType == typeof(Common)) method = new System.Diagnostics.StackFrame(++frame).GetMethod();
             string method_name = string.Format("{0}.{1}", method.DeclaringType.Name, method.Name);
             AppSettings cr = AppSettings.GetInstance();
             Entry entry = new Entry(cr.Context, method_name, message);

@@ -369,11 +369,22 @@ namespace Garvanex.Crm
                 Distinct = false,
                 EntityName = entity,
                 ColumnSet = new ColumnSet(fields),
-                Criteria = { Filters = { new FilterExpression() } }
+                Criteria = { Filters = { new FilterExpression() } },
+                PageInfo = new PagingInfo { PageNumber = 1, Count = 5000 }
             };
-            // This is a single RetrieveMultiple call, so only the server's first page comes back.
-            // ExecuteFetchWithoutPageLimit walks all pages.
-            return service.RetrieveMultiple(query).Entities;
+            // The server returns one page per call, so the pages are read until it reports no
+            // more records.
+            List<Entity> entities = new List<Entity>();
+            EntityCollection page;
+            do
+            {
+                page = service.RetrieveMultiple(query);
+                entities.AddRange(page.Entities);
+                query.PageInfo.PageNumber++;
+                query.PageInfo.PagingCookie = page.PagingCookie;
+            }
+            while (page.MoreRecords);
+            return entities;
         }
 
         public static EntityCollection RetrieveMultipleEntity(IOrganizationService service, string entity, string[] fields, string conditionField, string conditionValue, List<ConditionOperator> conditionOperators)

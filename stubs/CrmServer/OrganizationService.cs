@@ -150,7 +150,11 @@ namespace Stubs.Crm
             QueryExpression expression = query as QueryExpression;
             if (expression != null)
             {
-                return new EntityCollection(All(expression.EntityName).Where(e => Matches(e, expression.Criteria)).Select(e => Copy(e, expression.ColumnSet)).ToList()) { EntityName = expression.EntityName };
+                // One page at a time, as the server sends it: 5000 records unless the query asks for fewer.
+                List<Entity> matches = All(expression.EntityName).Where(e => Matches(e, expression.Criteria)).ToList();
+                int count = expression.PageInfo.Count > 0 ? expression.PageInfo.Count : 5000;
+                int page = Math.Max(expression.PageInfo.PageNumber, 1);
+                return new EntityCollection(matches.Skip((page - 1) * count).Take(count).Select(e => Copy(e, expression.ColumnSet)).ToList()) { EntityName = expression.EntityName, MoreRecords = matches.Count > page * count };
             }
             return RetrieveFetch(XElement.Parse(((FetchExpression)query).Query));
         }

@@ -43,7 +43,7 @@ namespace Garvanex.Tests.Crm
             }
 
             string trace = File.ReadAllText("/tmp/garvanex-tests/GarvanexTests_trace.log");
-            Assert.Contains("Common.LogTrace", trace);
+            Assert.Contains("CrmSettingsTests.CommonWritesTracesOnlyInVerboseModeAndExceptionsAlways", trace);
             Assert.Contains("step " + verbose, trace);
             Assert.DoesNotContain(quiet, trace);
             Assert.Contains("EXECPTION: " + failure, File.ReadAllText("/tmp/garvanex-tests/GarvanexTests_exceptions.log"));

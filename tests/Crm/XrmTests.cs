@@ -73,12 +73,18 @@ namespace Garvanex.Tests.Crm
         }
 
         [Fact]
-        public void FetchWithoutPageLimitReadsEveryPage()
+        public void FetchWithoutPageLimitAndGetAllEntitiesReadEveryPage()
         {
             for (int i = 0; i < 5; i++)
             {
                 service.Create(new Entity("contact") { ["lastname"] = "Smith" + i });
             }
+            for (int i = 0; i < 5001; i++)
+            {
+                service.Create(new Entity("account") { ["name"] = "Account" + i });
+            }
+
+            Assert.Equal(5001, XrmProvider.GetAllEntities(service, "account", new[] { "name" }).Select(e => e.Id).Distinct().Count());
 
             EntityCollection all = XrmProvider.ExecuteFetchWithoutPageLimit(service, "<fetch page='{0}' count='2'><entity name='contact'><attribute name='lastname'/></entity></fetch>");
 
