@@ -66,9 +66,10 @@ namespace Garvanex.Crm.SolutionManager
             {
                 DisplayError(ex);
 
-                // Errors are reported and logged, not rethrown, so the process still exits
-                // normally after a failure.
+                // Errors are reported and logged, not rethrown; the exit code tells scripts that
+                // the run failed.
                 Common.LogException(ex);
+                Environment.ExitCode = 1;
             }
 
             //Only pause for a keypress if running in Visual Studio
@@ -110,12 +111,12 @@ namespace Garvanex.Crm.SolutionManager
                 string version = "";
 
                 // Long service calls run on a worker thread so the main thread can animate the
-                // console while waiting. An exception thrown inside the thread is not caught by
-                // Main's handler, and Join does not rethrow it.
-                Thread thread = new Thread(() =>
+                // console while waiting. An exception thrown inside the thread is kept by Catching
+                // and thrown again after Join, so Main's handler reports it.
+                Thread thread = new Thread(Catching(() =>
                 {
                     version = XrmSolutionManager.IncrementSolutionVersion(service, solutionName);
-                });
+                }));
                 thread.Start();
 
                 //Display a progress bar until the thread completes
@@ -133,6 +134,7 @@ namespace Garvanex.Crm.SolutionManager
                 // The thread is already finished here; Join also makes sure the value written by
                 // the worker is visible before it is read.
                 thread.Join();
+                RethrowWorkerError();
 
                 Trace.WriteLine(string.Format("Solution Version updated to {0}", version));
             }
@@ -148,10 +150,10 @@ namespace Garvanex.Crm.SolutionManager
 
             byte[] exportedSolution = null;
 
-            var exportThread = new Thread(() =>
+            var exportThread = new Thread(Catching(() =>
             {
                 exportedSolution = XrmSolutionManager.ExportSolution(service, solutionName, managed, exportAutoNumberSettings, exportCalendarSettings, exportCustomizationSettings, exportEmailTrackingSettings, exportGeneralSettings, exportIsvConfig, exportMarketingSettings, exportOutlookSynchronizationSettings, exportRelationshipRoles);
-            });
+            }));
             exportThread.Start();
 
             //Display a progress bar until the thread completes
@@ -164,6 +166,7 @@ namespace Garvanex.Crm.SolutionManager
             Trace.WriteLine("Done!");
 
             exportThread.Join();
+            RethrowWorkerError();
 
             //Write the file to the file system
             var filePath = switches.Any(c => c.Item1 == "OutputPath".ToLower()) ? switches.FirstOrDefault(c => c.Item1 == "OutputPath".ToLower()).Item2 : "";
@@ -198,11 +201,11 @@ namespace Garvanex.Crm.SolutionManager
             // line runs.
             var user = XrmProvider.RetrieveEntity(service, "systemuser", new[] { "systemuserid" }, "domainname", ConnectionUsername, new List<ConditionOperator> { ConditionOperator.Equal });
 
-            Thread assignWorkflowsThread = new Thread(() =>
+            Thread assignWorkflowsThread = new Thread(Catching(() =>
             {
                 //Assign all workflows to the user that the import will be done as
                 XrmWorkflowManager.AssignAllWorkflows(service, user.ToEntityReference());
-            });
+            }));
             assignWorkflowsThread.Start();
 
             //Display a progress bar until the thread completes
@@ -215,16 +218,17 @@ namespace Garvanex.Crm.SolutionManager
             Trace.WriteLine("Done!");
 
             assignWorkflowsThread.Join();
+            RethrowWorkerError();
 
             //Upload the solution to the Dynamics CRM import queue
             Trace.Write(string.Format("Importing Solution {0}", solutionPath));
 
             byte[] solutionZip = System.IO.File.ReadAllBytes(solutionPath);
 
-            Thread importThread = new Thread(() =>
+            Thread importThread = new Thread(Catching(() =>
             {
                 XrmSolutionManager.ImportSolution(service, solutionZip, overwriteUnmanagedCustomizations, activateWorkflows);
-            });
+            }));
             importThread.Start();
 
             //Display a progress bar until the thread completes
@@ -237,16 +241,17 @@ namespace Garvanex.Crm.SolutionManager
             Trace.WriteLine("Done!");
 
             importThread.Join();
+            RethrowWorkerError();
 
             //Activate all processing steps if asked to
             if (switches.Any(c => c.Item1 == "ActivateSDKSteps".ToLower() || c.Item1 == "ActivateAll".ToLower()))
             {
                 Trace.Write("Activating all sdk processing steps");
 
-                Thread sdkStepsThread = new Thread(() =>
+                Thread sdkStepsThread = new Thread(Catching(() =>
                 {
                     XrmPluginManager.ActivateSdkMessageProcessingSteps(service);
-                });
+                }));
                 sdkStepsThread.Start();
 
                 //Display a progress bar until the thread completes
@@ -259,6 +264,7 @@ namespace Garvanex.Crm.SolutionManager
                 Trace.WriteLine("Done!");
 
                 sdkStepsThread.Join();
+                RethrowWorkerError();
             }
 
             //Publish all customisations if asked
@@ -282,10 +288,10 @@ namespace Garvanex.Crm.SolutionManager
 
                 string version = "";
 
-                Thread thread = new Thread(() =>
+                Thread thread = new Thread(Catching(() =>
                 {
                     version = XrmSolutionManager.IncrementSolutionVersion(service, solutionName);
-                });
+                }));
                 thread.Start();
 
                 //Display a progress bar until the thread completes
@@ -298,6 +304,7 @@ namespace Garvanex.Crm.SolutionManager
                 Trace.WriteLine("Done!");
 
                 thread.Join();
+                RethrowWorkerError();
 
                 Trace.WriteLine(string.Format("Solution {1} Version updated to {0}", version, solutionName));
             }
@@ -315,10 +322,10 @@ namespace Garvanex.Crm.SolutionManager
             //Import the web resources using the CRM Service
             Trace.Write(string.Format("Importing web resources for solution {0}", solutionName));
 
-            Thread thread = new Thread(() =>
+            Thread thread = new Thread(Catching(() =>
             {
                 ImportWebResourcesRecursive(service, solutionName, root);
-            });
+            }));
             thread.Start();
 
             //Display a progress bar until the thread completes
@@ -331,6 +338,7 @@ namespace Garvanex.Crm.SolutionManager
             Trace.WriteLine("Done!");
 
             thread.Join();
+            RethrowWorkerError();
 
             //Publish all customisations
             PublishCustomisations(service);
@@ -345,9 +353,9 @@ namespace Garvanex.Crm.SolutionManager
             //Import each file found in the folder
             foreach (var file in Directory.GetFiles(parentDirectory))
             {
-                // The resource name is the file name without extension, so two files in different
-                // folders with the same base name upload under the same name.
-                string fileName = Path.GetFileNameWithoutExtension(file);
+                // The resource name is the whole file name, so a script and a page that share a base
+                // name upload as two resources.
+                string fileName = Path.GetFileName(file);
                 // The web resource type is taken from the name of the folder holding the file, so
                 // files must sit in a folder named after a key of WebResourceTypeOptionSet. A file
                 // directly in the root folder, or in a folder with an unknown name, gets the
@@ -489,10 +497,10 @@ namespace Garvanex.Crm.SolutionManager
         {
             Trace.Write("Publishing all customisations");
 
-            Thread exportThread = new Thread(() =>
+            Thread exportThread = new Thread(Catching(() =>
             {
                 XrmSolutionManager.PublishAllCustomisations(service);
-            });
+            }));
             exportThread.Start();
 
             //Display a progress bar until the thread completes
@@ -505,6 +513,7 @@ namespace Garvanex.Crm.SolutionManager
             Trace.WriteLine("Done!");
 
             exportThread.Join();
+            RethrowWorkerError();
         }
 
         private static void ProcessArguments(string[] args)
@@ -606,6 +615,43 @@ namespace Garvanex.Crm.SolutionManager
             for (int i = 0; i < Console.WindowWidth; i++)
                 Trace.Write(" ");
             Console.SetCursorPosition(0, currentLine);
+        }
+
+        /// <summary>
+        /// The exception that a worker thread's body threw, kept for the main thread.
+        /// </summary>
+        private static Exception workerError;
+
+        /// <summary>
+        /// Wraps a worker thread's body so that an exception it throws is kept for
+        /// RethrowWorkerError instead of being unhandled on that thread, which ends the process.
+        /// </summary>
+        private static ThreadStart Catching(ThreadStart work)
+        {
+            return () =>
+            {
+                try
+                {
+                    work();
+                }
+                catch (Exception ex)
+                {
+                    workerError = ex;
+                }
+            };
+        }
+
+        /// <summary>
+        /// Called after Join: throws on the main thread what the worker threw, if anything.
+        /// </summary>
+        private static void RethrowWorkerError()
+        {
+            Exception error = workerError;
+            workerError = null;
+            if (error != null)
+            {
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+            }
         }
 
         private static void DisplayError(Exception ex)

@@ -102,13 +102,19 @@ namespace Garvanex.Tests.Programs
         }
 
         [Fact]
-        public void UpdateSolutionIncrementsTheVersion()
+        public void UpdateSolutionIncrementsTheVersionOrReportsAFailedCall()
         {
             service.Create(new Entity("solution") { ["uniquename"] = "Core", ["version"] = "1.0" });
+            string missing = "Missing" + Guid.NewGuid().ToString("N");
 
             Main("UpdateSolution", "/SolutionName:Core", "/IncrementVersion");
+            Main("UpdateSolution", "/SolutionName:" + missing, "/IncrementVersion");
+            int exitCode = Environment.ExitCode;
+            Environment.ExitCode = 0;
 
             Assert.Equal("1.1", Version());
+            Assert.Equal(1, exitCode);
+            Assert.Contains("The solution " + missing + " can not be found.", File.ReadAllText("/tmp/garvanex-tests/GarvanexTests_exceptions.log"));
         }
 
         [Fact]
@@ -124,7 +130,7 @@ namespace Garvanex.Tests.Programs
             Call("ImportWebResourcesRecursive", service, "Core", root);
 
             Dictionary<string, int> types = XrmProvider.GetAllEntities(service, "webresource", new[] { "name", "webresourcetype" }).ToDictionary(e => (string)e["name"], e => ((OptionSetValue)e["webresourcetype"]).Value);
-            Assert.Equal(new Dictionary<string, int> { { "new_form", 3 }, { "new_page", 1 } }, types);
+            Assert.Equal(new Dictionary<string, int> { { "new_form.js", 3 }, { "new_page.htm", 1 } }, types);
         }
 
         [Fact]
@@ -161,7 +167,7 @@ namespace Garvanex.Tests.Programs
             Assert.Contains("Usage: SolutionManager.exe", ProgramsCollection.Start(exe, "").Item2);
             Tuple<int, string> failed = ProgramsCollection.Start(exe, "Export /SolutionName:Core /Url:\"http://127.0.0.1:9/XRMServices/2011/Organization.svc\" /Timeout:10 /NoLogo");
 
-            Assert.Equal(0, failed.Item1);
+            Assert.Equal(1, failed.Item1);
             Assert.Contains("-- ERROR --", failed.Item2);
             Assert.Contains("at Garvanex.Crm.SolutionManager.Program.GetOrganisationService", File.ReadAllText(log));
         }
