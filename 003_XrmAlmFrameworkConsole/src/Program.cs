@@ -381,7 +381,7 @@ namespace Xrm.AlmFramework.Console
                 return analyser.IdentifyDeletions(folder);
             }
 
-            return null;
+            return new List<CrmSolutionAnalyser.Target>();
         }
 
         private static void CreateWorkingFolder()
@@ -490,7 +490,7 @@ namespace Xrm.AlmFramework.Console
                 // off.
                 if (!string.IsNullOrEmpty(crmUsername))
                 {
-                    args += string.Format(" /Domain:{0} /Username:{1} /Password:{2}", crmDomain, crmUsername, crmPassword);
+                    args += string.Format(@" /Domain:""{0}"" /Username:""{1}"" /Password:""{2}""", crmDomain, crmUsername, crmPassword);
                 }
 
                 Trace.WriteLine(@"Importing solution:" + solutionManagerExePath + " " + HideSecrets(args));
@@ -570,7 +570,7 @@ namespace Xrm.AlmFramework.Console
             // Same rule as the import: credentials are appended only when a username is set.
             if (!string.IsNullOrEmpty(crmUsername))
             {
-                args += string.Format(" /Domain:{0} /Username:{1} /Password:{2}", crmDomain, crmUsername, crmPassword);
+                args += string.Format(@" /Domain:""{0}"" /Username:""{1}"" /Password:""{2}""", crmDomain, crmUsername, crmPassword);
             }
             
             Trace.WriteLine(@"Deploying web resources:" + solutionManagerExePath + " " + HideSecrets(args));

@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Security;
 using System.Xml;
 
 namespace Xrm.AlmFramework.Console
@@ -101,21 +103,22 @@ namespace Xrm.AlmFramework.Console
             {
                 if (target.Type == CrmSolutionAnalyser.Target.TargetType.File)
                 {
-                    if (Content.SelectSingleNode("//ns:Project/ns:ItemGroup/ns:Content[@Include='" + GetRelativePath(target.Path) + "']", nsmgr) != null)
+                    if (Content.SelectSingleNode("//ns:Project/ns:ItemGroup/ns:Content[@Include=" + XPathLiteral(GetRelativePath(target.Path)) + "]", nsmgr) != null)
                     {
-                        XmlNode node = Content.SelectSingleNode("//ns:Project/ns:ItemGroup/ns:Content[@Include='" + GetRelativePath(target.Path) + "']", nsmgr);
+                        XmlNode node = Content.SelectSingleNode("//ns:Project/ns:ItemGroup/ns:Content[@Include=" + XPathLiteral(GetRelativePath(target.Path)) + "]", nsmgr);
                         node.ParentNode.RemoveChild(node);
                     }
                 }
                 else
                 {
                     // Folder targets remove the folder itself and every entry under it (its path
-                    // followed by a backslash), but not similarly named siblings.
-                    foreach (XmlNode node in Content.SelectNodes("//ns:Project/ns:ItemGroup/ns:Folder[@Include='" + GetRelativePath(target.Path) + "' or starts-with(@Include, '" + GetRelativePath(target.Path) + "\\')]", nsmgr))
+                    // followed by a backslash), but not similarly named siblings. The matches are
+                    // listed first, so removing them does not cut the selection short.
+                    foreach (XmlNode node in Content.SelectNodes("//ns:Project/ns:ItemGroup/ns:Folder[@Include=" + XPathLiteral(GetRelativePath(target.Path)) + " or starts-with(@Include, " + XPathLiteral(GetRelativePath(target.Path) + "\\") + ")]", nsmgr).Cast<XmlNode>().ToList())
                     {
                         node.ParentNode.RemoveChild(node);
                     }
-                    foreach (XmlNode node in Content.SelectNodes("//ns:Project/ns:ItemGroup/ns:Content[@Include='" + GetRelativePath(target.Path) + "' or starts-with(@Include, '" + GetRelativePath(target.Path) + "\\')]", nsmgr))
+                    foreach (XmlNode node in Content.SelectNodes("//ns:Project/ns:ItemGroup/ns:Content[@Include=" + XPathLiteral(GetRelativePath(target.Path)) + " or starts-with(@Include, " + XPathLiteral(GetRelativePath(target.Path) + "\\") + ")]", nsmgr).Cast<XmlNode>().ToList())
                     {
                         node.ParentNode.RemoveChild(node);
                     }
@@ -143,17 +146,27 @@ namespace Xrm.AlmFramework.Console
         }
 
 
+        /// <summary>
+        /// The value as an XPath string literal: in apostrophes, or in quotes when it holds an
+        /// apostrophe (a file name holds no quote).
+        /// </summary>
+        private static string XPathLiteral(string value)
+        {
+            return value.Contains("'") ? "\"" + value + "\"" : "'" + value + "'";
+        }
+
+
         private void AddFolder(string relativeFolderPath)
         {
             XmlNode rootNode = GetRootFolderNode();
 
-            XmlNode folderNode = Content.SelectSingleNode("//ns:Project/ns:ItemGroup/ns:Folder[@Include='" + relativeFolderPath + "']", nsmgr);
+            XmlNode folderNode = Content.SelectSingleNode("//ns:Project/ns:ItemGroup/ns:Folder[@Include=" + XPathLiteral(relativeFolderPath) + "]", nsmgr);
             if (folderNode == null)
             {
                 XmlDocumentFragment fragment = Content.CreateDocumentFragment();
                 // The empty xmlns is written so the new element is not placed in the MSBuild
                 // namespace; Remove and Save strip it again.
-                fragment.InnerXml = "<Folder Include='" + relativeFolderPath + "' xmlns=''/>";
+                fragment.InnerXml = "<Folder Include='" + SecurityElement.Escape(relativeFolderPath) + "' xmlns=''/>";
                 rootNode.AppendChild(fragment);
             }
         }
@@ -163,23 +176,23 @@ namespace Xrm.AlmFramework.Console
         {
             XmlNode rootNode = GetRootContentNode();
 
-            XmlNode contentNode = Content.SelectSingleNode("//ns:Project/ns:ItemGroup/ns:Content[@Include='" + relativepath + "']", nsmgr);
+            XmlNode contentNode = Content.SelectSingleNode("//ns:Project/ns:ItemGroup/ns:Content[@Include=" + XPathLiteral(relativepath) + "]", nsmgr);
             if (contentNode == null)
             {
                 XmlDocumentFragment fragment = Content.CreateDocumentFragment();
-                fragment.InnerXml = "<Content Include='" + relativepath + "' xmlns=''><SubType>Content</SubType></Content>";
+                fragment.InnerXml = "<Content Include='" + SecurityElement.Escape(relativepath) + "' xmlns=''><SubType>Content</SubType></Content>";
                 rootNode.AppendChild(fragment);
             }
         }
 
 
         /// <summary>
-        /// Returns the first ItemGroup that holds Folder items, or appends a new empty one to the
-        /// project.
+        /// Returns the first ItemGroup that holds Folder items, also one appended earlier in this
+        /// session, or appends a new empty one to the project.
         /// </summary>
         private XmlNode GetRootFolderNode()
         {
-            if (Content.SelectSingleNode("//ns:Project/ns:ItemGroup[ns:Folder]", nsmgr) == null)
+            if (Content.SelectSingleNode("//ns:Project/ns:ItemGroup[ns:Folder] | //ns:Project/ItemGroup[Folder]", nsmgr) == null)
             {
                 XmlNode projectNode = Content.SelectSingleNode("//ns:Project", nsmgr);
 
@@ -191,7 +204,7 @@ namespace Xrm.AlmFramework.Console
             }
             else
             {
-                return Content.SelectSingleNode("//ns:Project/ns:ItemGroup[ns:Folder]", nsmgr);
+                return Content.SelectSingleNode("//ns:Project/ns:ItemGroup[ns:Folder] | //ns:Project/ItemGroup[Folder]", nsmgr);
             }
         }
 

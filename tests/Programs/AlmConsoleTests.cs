@@ -110,13 +110,17 @@ namespace Garvanex.Tests.Programs
         {
             string projectFile = WriteProject(TreeItems().Concat(new[] { "Content Keep.txt" }));
             Write("Entities/account/FormXml/main.xml", "<form/>");
+            Write("Workflows/Send Customer's & Partner's Mail.xaml", "<Activity/>");
+            Write("Workflows/Old Customer's Mail.xaml", "<Activity/>");
 
             VisualStudioProject project = new VisualStudioProject(projectFile);
             project.AddFiles(solution);
-            project.Remove(new List<CrmSolutionAnalyser.Target> { new CrmSolutionAnalyser.Target(CrmSolutionAnalyser.Target.TargetType.Folder, Path.Combine(solution, "Entities/new_old")), new CrmSolutionAnalyser.Target(CrmSolutionAnalyser.Target.TargetType.File, Path.Combine(solution, "WebResources/new_gone.xml")) });
+            project.Remove(new List<CrmSolutionAnalyser.Target> { new CrmSolutionAnalyser.Target(CrmSolutionAnalyser.Target.TargetType.Folder, Path.Combine(solution, "Entities/new_old")), new CrmSolutionAnalyser.Target(CrmSolutionAnalyser.Target.TargetType.File, Path.Combine(solution, "WebResources/new_gone.xml")),
+                new CrmSolutionAnalyser.Target(CrmSolutionAnalyser.Target.TargetType.File, Path.Combine(solution, "Workflows/Old Customer's Mail.xaml")) });
             project.Save();
             Directory.Delete(Path.Combine(solution, "Entities/new_old"), true);
             File.Delete(Path.Combine(solution, "WebResources/new_gone.xml"));
+            File.Delete(Path.Combine(solution, "Workflows/Old Customer's Mail.xaml"));
 
             Assert.DoesNotContain("xmlns=\"\"", File.ReadAllText(projectFile));
             Assert.Equal(TreeItems().Concat(new[] { "Content Keep.txt" }).OrderBy(i => i), ProjectItems(projectFile));
@@ -129,7 +133,7 @@ namespace Garvanex.Tests.Programs
 
             Assert.Contains("Packed ", run.Item2);
             Assert.Contains("Import /Path:", run.Item2);
-            Assert.Contains("/Password:********", run.Item2);
+            Assert.Contains("/Password:\"********\"", run.Item2);
             Assert.DoesNotContain("Secret9", run.Item2);
             Assert.Contains("-- ERROR --", run.Item2.Substring(run.Item2.IndexOf("Importing solution:")));
             Assert.Contains("Completed BuildDeploySolution", run.Item2);
