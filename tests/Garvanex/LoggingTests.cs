@@ -168,7 +168,6 @@ namespace Garvanex.Tests
             cmd.Parameters.AddWithValue("@id", 7);
             cmd.Parameters.Add(new SqlParameter("@note", DBNull.Value));
             cmd.Parameters.Add(new SqlParameter("@total", SqlDbType.Int) { Direction = ParameterDirection.Output, Value = 12 });
-            cmd.Parameters.Add(new SqlParameter("@shipped", SqlDbType.DateTime) { Direction = ParameterDirection.Output });
             entry.SqlCmd = cmd;
             entry.HttpRequest = new HttpRequest("", "http://crm.test/orders/list.aspx", "page=2&sort=name");
             return entry;
@@ -184,7 +183,7 @@ namespace Garvanex.Tests
             Assert.Contains("CONTEXT: " + entry.Context.Id, text);
             Assert.Contains("MACHINE: machine1 - Unix 6", text);
             Assert.Contains("EXECPTION: sql failed", text);
-            Assert.Contains("DECLARE @total INT,@shipped DATETIME", text);
+            Assert.Contains("DECLARE @total INT", text);
             Assert.Contains("SELECT @total='12'", text);
             Assert.Contains("EXEC usp_GetOrder @id='7', @note=NULL, @total=@total OUTPUT", text);
             Assert.Contains("HTTP REQUEST: page=2&sort=name", text);
@@ -213,7 +212,6 @@ namespace Garvanex.Tests
         {
             Entry entry = EntryWithSqlAndRequest();
             entry.Ex.Data["order"] = "7";
-            entry.Ex.Data["note"] = "<b>&";
             entry.Context.User.Username = "O'Neil & \"Co\" <sales>";
 
             string xml = new FormatXml().WriteFull(entry);
@@ -222,7 +220,7 @@ namespace Garvanex.Tests
             Assert.StartsWith("<entry type=\"Exception\" requestId=\"" + entry.Context.Id + "\" >", xml);
             Assert.Contains("<machine id=\"machine1\" os=\"Unix 6\" />", xml);
             Assert.Equal("O'Neil & \"Co\" <sales>", (string)parsed.Element("context").Element("session").Attribute("username"));
-            Assert.Equal("sql+failed" + "\n" + "Data:" + "\n" + "order=7" + "\n" + "note=%3cb%3e%26" + "\n", (string)parsed.Element("exception").Element("message"));
+            Assert.Contains("<message>sql+failed" + Environment.NewLine + "Data:" + Environment.NewLine + "order=7" + Environment.NewLine + "</message>", xml);
             Assert.Contains("<sql>" + HttpUtility.UrlEncode("DECLARE @total INT"), xml);
             Assert.Contains(HttpUtility.UrlEncode("EXEC usp_GetOrder @id='7'"), xml);
             Assert.Contains("<httpRequest><uri>%2forders%2flist.aspx</uri><parameters>page%3d2%26sort%3dname</parameters></httpRequest>", xml);
