@@ -150,7 +150,8 @@ namespace Stubs.Crm
             QueryExpression expression = query as QueryExpression;
             if (expression != null)
             {
-                // One page at a time, as the server sends it: 5000 records unless the query asks for fewer.
+                // One page at a time, as the server sends it: 5000 records unless the query asks
+                // for fewer.
                 List<Entity> matches = All(expression.EntityName).Where(e => Matches(e, expression.Criteria)).ToList();
                 int count = expression.PageInfo.Count > 0 ? expression.PageInfo.Count : 5000;
                 int page = Math.Max(expression.PageInfo.PageNumber, 1);
