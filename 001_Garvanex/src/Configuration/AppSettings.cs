@@ -150,12 +150,7 @@ namespace Garvanex.Configuration
         protected virtual void LoadConfiguration()
         {
             #region general
-            switch (Environment.UserInteractive)
-            {
-                default:
-                    MachineId = Environment.MachineName;
-                    break;
-            }
+            MachineId = Environment.MachineName;
             OsVersion = Environment.OSVersion.ToString();
             DotNetVersion = Environment.Version.ToString();
             
@@ -418,7 +413,7 @@ namespace Garvanex.Configuration
 
 
             // sinks
-            if (((XmlElement)node).Attributes["name"].Value.ToString() == "Garvanex.Logging.Sinks.TextFile")
+            if (node.Attributes["name"].Value == "Garvanex.Logging.Sinks.TextFile")
             {
 
                 Garvanex.Logging.Sinks.Configuration.TextFile cfg
@@ -438,7 +433,7 @@ namespace Garvanex.Configuration
                 sink = new TextFile(cfg);
 
             }
-            else if (((XmlElement)node).Attributes["name"].Value.ToString() == "Garvanex.Logging.Sinks.Smtp")
+            else if (node.Attributes["name"].Value == "Garvanex.Logging.Sinks.Smtp")
             {
 
                 Garvanex.Logging.Sinks.Configuration.Smtp cfg
@@ -460,7 +455,7 @@ namespace Garvanex.Configuration
                 sink = new Garvanex.Logging.Sinks.Smtp(cfg);
 
             }
-            else if (((XmlElement)node).Attributes["name"].Value.ToString() == "Garvanex.Logging.Sinks.EventLog")
+            else if (node.Attributes["name"].Value == "Garvanex.Logging.Sinks.EventLog")
             {
 
                 Garvanex.Logging.Sinks.Configuration.EventLog cfg

@@ -175,7 +175,7 @@ namespace Garvanex.Smtp
 
             msg.Subject = Subject;
             msg.Body = Body;
-            msg.IsBodyHtml = Convert.ToBoolean(Format == MsgFormat.Html ? true : false);
+            msg.IsBodyHtml = Format == MsgFormat.Html;
             msg.Priority = Priority == MsgPriority.High ? MailPriority.High : (Priority == MsgPriority.Low ? MailPriority.Low : MailPriority.Normal);
 
             foreach (string item in Attach)

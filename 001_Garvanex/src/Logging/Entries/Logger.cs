@@ -44,7 +44,7 @@ namespace Garvanex.Logging.Entries
                         else
                         {
                             sDecl = sDecl + param.ParameterName.ToString();
-                            switch (((object)param.DbType).ToString().ToLower())
+                            switch (param.DbType.ToString().ToLower())
                             {
                                 case ("boolean"):
                                     {
@@ -109,16 +109,16 @@ namespace Garvanex.Logging.Entries
                         }
                     }
                     if (sDecl.Length > 0) { 
-                        sDecl = "DECLARE " + sDecl.TrimEnd(Convert.ToChar(" ")).TrimEnd(Convert.ToChar(",")) + Environment.NewLine; 
+                        sDecl = "DECLARE " + sDecl.TrimEnd(' ').TrimEnd(',') + Environment.NewLine; 
                     }
                     if (sSelect.Length > 0) { 
-                        sSelect = "SELECT " + sSelect.TrimEnd(Convert.ToChar(" ")).TrimEnd(Convert.ToChar(",")) + Environment.NewLine; 
+                        sSelect = "SELECT " + sSelect.TrimEnd(' ').TrimEnd(',') + Environment.NewLine; 
                     }
                     if (sOutput.Length > 0)
                     { 
-                        sOutput = "SELECT " + sOutput.TrimEnd(Convert.ToChar(" ")).TrimEnd(Convert.ToChar(",")); 
+                        sOutput = "SELECT " + sOutput.TrimEnd(' ').TrimEnd(','); 
                     }
-                    sParams = sParams.TrimEnd(Convert.ToChar(" ")).TrimEnd(Convert.ToChar(",")) + Environment.NewLine;
+                    sParams = sParams.TrimEnd(' ').TrimEnd(',') + Environment.NewLine;
 
                 }
                 catch (Exception e) { sParams = "Error collating sql : " + e.Message + Environment.NewLine + e.StackTrace ; }
@@ -137,7 +137,7 @@ namespace Garvanex.Logging.Entries
                 {
                     for (int i = 0; i < req.Params.Count ; i++)
                     {
-                        sParams = sParams + Convert.ToString(sParams.Length == 0 ? "" : "&") + req.Params.Keys[i] + "=" + req.Params[i];
+                        sParams = sParams + (sParams.Length == 0 ? "" : "&") + req.Params.Keys[i] + "=" + req.Params[i];
                    }
                 }
                 catch { sParams = "Error occurred formatting request data."; }
