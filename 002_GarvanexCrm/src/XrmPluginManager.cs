@@ -44,7 +44,7 @@ namespace Garvanex.Crm
                 req.Status = new OptionSetValue(-1);
                 // Each step is a separate request. A failure stops the loop, and steps already
                 // processed stay changed.
-                Microsoft.Crm.Sdk.Messages.SetStateResponse resp = (Microsoft.Crm.Sdk.Messages.SetStateResponse)service.Execute(req);
+                service.Execute(req);
             }
         }
     }

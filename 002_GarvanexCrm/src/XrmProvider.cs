@@ -25,13 +25,11 @@ namespace Garvanex.Crm
         {
             // Home realm and device credentials are passed as null. The returned proxy is
             // IDisposable, and the caller owns it.
-            var Proxy = new OrganizationServiceProxy(
+            return new OrganizationServiceProxy(
                 config.OrganisationServiceUri,
                 null,
                 config.Credentials,
                 null);
-
-            return Proxy;
         }
 
         public static IOrganizationService GetOrganizationService()
@@ -103,8 +101,7 @@ namespace Garvanex.Crm
             };
 
             var Response = (RetrieveEntityResponse)service.Execute(RetrieveDetails);
-            var EntityMetadata = Response.EntityMetadata;
-            return EntityMetadata;
+            return Response.EntityMetadata;
         }
 
         public static EntityReference ExecuteLookup(

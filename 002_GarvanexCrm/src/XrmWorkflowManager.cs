@@ -21,11 +21,10 @@ namespace Garvanex.Crm
             EntityCollection ec = XrmProvider.RetrieveMultipleEntity(service, "workflow", new string[] { "workflowid" }, null, null, null);
             foreach (Entity e in ec.Entities)
             {
-                Microsoft.Crm.Sdk.Messages.AssignRequest ascReq = new Microsoft.Crm.Sdk.Messages.AssignRequest();
-                ascReq.Target = new EntityReference("workflow", e.Id);
-                ascReq.Assignee = user;
-                // The response is discarded. The cast only checks the returned type.
-                _ = (Microsoft.Crm.Sdk.Messages.AssignResponse)service.Execute(ascReq);
+                Microsoft.Crm.Sdk.Messages.AssignRequest assignRequest = new Microsoft.Crm.Sdk.Messages.AssignRequest();
+                assignRequest.Target = new EntityReference("workflow", e.Id);
+                assignRequest.Assignee = user;
+                service.Execute(assignRequest);
             }
         }
     }
