@@ -18,9 +18,9 @@ namespace Garvanex.Crm
         public static void LogException(Exception ex)
         {
             // Exceptions are always written, whatever the logging mode.
-            AppSettings cr = AppSettings.GetInstance();
-            Entry entry = new Entry(cr.Context, ex);
-            cr.Log.Write(entry);
+            AppSettings settings = AppSettings.GetInstance();
+            Entry entry = new Entry(settings.Context, ex);
+            settings.Log.Write(entry);
         }
 
         /// <summary>
@@ -59,14 +59,14 @@ namespace Garvanex.Crm
             System.Reflection.MethodBase method = new System.Diagnostics.StackFrame(frame).GetMethod();
             while (method.DeclaringType == typeof(Common)) method = new System.Diagnostics.StackFrame(++frame).GetMethod();
             string method_name = string.Format("{0}.{1}", method.DeclaringType.Name, method.Name);
-            AppSettings cr = AppSettings.GetInstance();
-            Entry entry = new Entry(cr.Context, method_name, message);
+            AppSettings settings = AppSettings.GetInstance();
+            Entry entry = new Entry(settings.Context, method_name, message);
             if (ex != null) entry.Ex = ex;
             entry.Type = entryType;
             // Trace entries are dropped unless the logging mode is Verbose. Exceptions are always
             // written.
-            if (cr.LoggingMode == Mode.Verbose || entryType == Entry.EntryType.Exception)
-                cr.Log.Write(entry);
+            if (settings.LoggingMode == Mode.Verbose || entryType == Entry.EntryType.Exception)
+                settings.Log.Write(entry);
         }
         #endregion
     }

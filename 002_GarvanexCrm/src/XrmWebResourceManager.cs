@@ -51,12 +51,12 @@ namespace Garvanex.Crm
         {
             // Records whether a resource with this name already exists. True means an update is
             // sent, false means a create is sent.
-            bool result = true;
+            bool exists = true;
             var webresource = XrmProvider.RetrieveEntity(service, "webresource", new string[] { "content", "displayname", "description", "name", "webresourcetype" }, "name", name, new List<ConditionOperator>() { ConditionOperator.Equal });
             if (webresource == null)
             {
                 webresource = new Entity("webresource");
-                result = false;
+                exists = false;
             }
 
             webresource.Attributes["content"] = EncodeWebResource(file);
@@ -70,7 +70,7 @@ namespace Garvanex.Crm
             webresource.Attributes["webresourcetype"] = new OptionSetValue((int)type);
 
             OrganizationRequest request;
-            if (result)
+            if (exists)
             {
                 UpdateRequest updateRequest = new UpdateRequest();
                 updateRequest.Target = webresource;
