@@ -178,15 +178,12 @@ namespace Xrm.AlmFramework.Console
         /// </summary>
         public string ExtractNameFromDataXml(string file, string nodeName, string attributeName)
         {
-            string returnValue = null;
             XmlDocument dataXml = new XmlDocument();
             dataXml.XmlResolver = null;
             dataXml.Load(file);
             XmlNode node = dataXml.SelectSingleNode("//" + nodeName);
 
-            returnValue = node.Attributes[attributeName].Value;
-
-            return returnValue;
+            return node.Attributes[attributeName].Value;
         }
 
 

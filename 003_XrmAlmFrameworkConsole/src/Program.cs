@@ -269,8 +269,7 @@ namespace Xrm.AlmFramework.Console
         private static void SourceControlSolution()
         {
 
-            string message = "Starting SourceControlSolution....";
-            Trace.WriteLine(message + DateTime.Now.ToString("dd / MMM / yyyy HH:mm:ss"));
+            Trace.WriteLine("Starting SourceControlSolution...." + DateTime.Now.ToString("dd / MMM / yyyy HH:mm:ss"));
 
             ValidateSourceControlSolutionArgs();
 
@@ -326,7 +325,7 @@ namespace Xrm.AlmFramework.Console
             // identify files to remove, remove from project, remove fro solution (checkout, delete, check in)
             List<CrmSolutionAnalyser.Target> filesForDeletion = GetFilesForDeletion()            ;
 
-            Trace.WriteLine(string.Format("{0} items identified for deletion.", filesForDeletion.Count.ToString()));                
+            Trace.WriteLine(string.Format("{0} items identified for deletion.", filesForDeletion.Count));                
 
 
             // update and add visual studio project items
@@ -547,8 +546,7 @@ namespace Xrm.AlmFramework.Console
 
         private static void DeployWebResources()
         {
-            string message = "Starting DeployWebResources....";
-            Trace.WriteLine(message + DateTime.Now.ToString("dd / MMM / yyyy HH:mm:ss"));
+            Trace.WriteLine("Starting DeployWebResources...." + DateTime.Now.ToString("dd / MMM / yyyy HH:mm:ss"));
 
             ValidateDeployWebResourcesArgs();
 
@@ -647,8 +645,7 @@ namespace Xrm.AlmFramework.Console
         private static void DisplayUsage()
         {
             //  Console Arguments:
-            string args = File.ReadAllText("ReadMe.txt");
-            Trace.Write(args);
+            Trace.Write(File.ReadAllText("ReadMe.txt"));
         }
 
         private static void DisplayError(Exception ex)

@@ -219,9 +219,9 @@ namespace Xrm.AlmFramework.Console
                 {
                     XmlNode projectNode = Content.SelectSingleNode("//ns:Project", nsmgr);
 
-                    XmlNode newFolderNode = Content.CreateNode(XmlNodeType.Element, "ItemGroup", nsmgr.DefaultNamespace);
-                    projectNode.AppendChild(newFolderNode);
-                    return newFolderNode;
+                    XmlNode newContentNode = Content.CreateNode(XmlNodeType.Element, "ItemGroup", nsmgr.DefaultNamespace);
+                    projectNode.AppendChild(newContentNode);
+                    return newContentNode;
                 }
                 else
                 {
@@ -240,8 +240,7 @@ namespace Xrm.AlmFramework.Console
         {
             // Removing the empty xmlns declarations and reloading puts new elements into the
             // MSBuild namespace of the root, so the saved file is uniform.
-            string OuterXml = Content.OuterXml.Replace("xmlns=\"\"", "");
-            this.Content.LoadXml(OuterXml);
+            this.Content.LoadXml(Content.OuterXml.Replace("xmlns=\"\"", ""));
 
             Content.Save(filePath);
         }
