@@ -497,22 +497,22 @@ namespace Garvanex.Crm.SolutionManager
         {
             Trace.Write("Publishing all customisations");
 
-            Thread exportThread = new Thread(Catching(() =>
+            Thread publishThread = new Thread(Catching(() =>
             {
                 XrmSolutionManager.PublishAllCustomisations(service);
             }));
-            exportThread.Start();
+            publishThread.Start();
 
             //Display a progress bar until the thread completes
             DisplayProgressBar();
-            while (exportThread.IsAlive)
+            while (publishThread.IsAlive)
             {
                 DisplayTimer();
             }
 
             Trace.WriteLine("Done!");
 
-            exportThread.Join();
+            publishThread.Join();
             RethrowWorkerError();
         }
 
