@@ -353,8 +353,8 @@ namespace Garvanex.Crm.SolutionManager
             //Import each file found in the folder
             foreach (var file in Directory.GetFiles(parentDirectory))
             {
-                // The resource name is the whole file name, so a script and a page that share a base
-                // name upload as two resources.
+                // The resource name is the whole file name, so a script and a page that share a
+                // base name upload as two resources.
                 string fileName = Path.GetFileName(file);
                 // The web resource type is taken from the name of the folder holding the file, so
                 // files must sit in a folder named after a key of WebResourceTypeOptionSet. A file

@@ -311,8 +311,8 @@ namespace Stubs.Crm
         }
 
         /// <summary>
-        /// Adds a root component (type and schema name or id, as solution.xml names it) to a solution
-        /// unless the solution holds it already.
+        /// Adds a root component (type and schema name or id, as solution.xml names it) to a
+        /// solution unless the solution holds it already.
         /// </summary>
         private void AddRootComponent(Entity solution, int type, string schemaName, Guid? objectId = null)
         {
